@@ -20,6 +20,8 @@ namespace Renlelix
 		public NKEntry(String className, String objectId): base(objectId)
 		{
 			this.className = className;
+			// The base constructor's Set ran before className was known, so it recorded nothing.
+			Set("objectId", objectId);
 		}
 
 		public NKEntry(String className, Dictionary<String, Object> values) : base(new Dictionary<string, object>())

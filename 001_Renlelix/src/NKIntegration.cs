@@ -338,9 +338,9 @@ namespace Renlelix
 		{
 			bool changed = false;
 
-			List<NKChannel> channelsBeforeSync = NKChannel.All();
-			List<NKField> fieldsBeforeSync = NKField.All();
-			List<NKFieldOption> optionsBeforeSync = NKFieldOption.All();
+			List<NKChannel> channelsBeforeSync = NKChannel.GetAllChannels().ToList();
+			List<NKField> fieldsBeforeSync = NKField.GetAllFields().ToList();
+			List<NKFieldOption> optionsBeforeSync = NKFieldOption.GetAllOptions().ToList();
 
 			NKDbTransaction transaction = NKPersistence.SharedManager.GetTransaction();
 
@@ -349,14 +349,13 @@ namespace Renlelix
 				NKChannel storedChannel = channelsBeforeSync.Find(element => element.objectId == channel["id"].ToObject<string>());
 
 				if (storedChannel == null) {
-					storedChannel = new NKChannel();
-					storedChannel.objectId = channel["id"].ToObject<string>();
-					channelsBeforeSync.Add(storedChannel);
+					storedChannel = new NKChannel(channel["id"].ToObject<string>());
+					changed = true;
 				}
+				channelsBeforeSync.Remove(storedChannel);
 
-				storedChannel.slug = channel["slug"].ToObject<string>();
-				storedChannel.isRenlelixType = true;
-				storedChannel.SaveLocally(transaction);
+				storedChannel.Set("slug", channel["slug"].ToObject<string>());
+				storedChannel.Save(transaction);
 
 				foreach (NKField field in storedChannel.fields) {
 					int indexOfStoredField = fieldsBeforeSync.IndexOf(field);
@@ -377,65 +376,65 @@ namespace Renlelix
 					NKField field = fieldsBeforeSync.Find(element => element.primaryKey == primaryKeyForField);
 
 					if (field == null) {
-						field = new NKField();
-						field.primaryKey = primaryKeyForField;
-						fieldsBeforeSync.Add(field);
+						field = new NKField(storedChannel, primaryKeyForField);
+						changed = true;
 					}
+					fieldsBeforeSync.Remove(field);
 
-					field.name = customization["name"].ToObject<string>();
-					field.slug = field.name;
+					field.Set("name", customization["name"].ToObject<string>());
+					field.Set("reference", customization["reference"]?.ToObject<string>());
 
 					String cType = customization["type"].ToObject<string>();
 					switch (cType) {
 						case "string":
-							field.type = NKFieldType.String;
+							field.Set("type", NKFieldType.String);
 							break;
 						case "multitext":
-							field.type = NKFieldType.Multitext;
+							field.Set("type", NKFieldType.Multitext);
 							break;
 						case "integer":
-							field.type = NKFieldType.Integer;
+							field.Set("type", NKFieldType.Integer);
 							break;
 						case "float":
-							field.type = NKFieldType.Float;
+							field.Set("type", NKFieldType.Float);
 							break;
 						case "text":
-							field.type = NKFieldType.Text;
+							field.Set("type", NKFieldType.Text);
 							break;
 						case "date":
-							field.type = NKFieldType.Date;
+							field.Set("type", NKFieldType.Date);
 							break;
 						case "boolean":
-							field.type = NKFieldType.Boolean;
+							field.Set("type", NKFieldType.Boolean);
 							break;
 						case "file":
-							field.type = NKFieldType.File;
+							field.Set("type", NKFieldType.File);
 							break;
 						case "has_one":
-							field.type = NKFieldType.HasOne;
+							field.Set("type", NKFieldType.HasOne);
 							break;
 						case "has_many":
-							field.type = NKFieldType.HasMany;
+							field.Set("type", NKFieldType.HasMany);
 							break;
 						case "select":
-							field.type = NKFieldType.Select;
+							field.Set("type", NKFieldType.Select);
 							break;
 						case "radios":
-							field.type = NKFieldType.Radios;
+							field.Set("type", NKFieldType.Radios);
 							break;
 						case "checkboxes":
-							field.type = NKFieldType.Checkboxes;
+							field.Set("type", NKFieldType.Checkboxes);
 							break;
 						// An unknown type string falls back to String.
 						default:
-							field.type = NKFieldType.String;
+							field.Set("type", NKFieldType.String);
 							break;
 					}
 					// Every customization must carry name, type and required.
-					field.isRequired = customization["required"].ToObject<bool>();
+					field.Set("required", customization["required"].ToObject<bool>());
 
 					storedChannel.fields.Add(field);
-					field.SaveLocally(transaction);
+					field.Save(transaction);
 
 					foreach (NKFieldOption option in field.options) {
 						int indexOfStoredOption = optionsBeforeSync.IndexOf(option);
@@ -456,16 +455,16 @@ namespace Renlelix
 							NKFieldOption renlelixOption = optionsBeforeSync.Find(element => element.objectId == optionId);
 
 							if (renlelixOption == null) {
-								renlelixOption = new NKFieldOption();
-								renlelixOption.objectId = optionId;
-								optionsBeforeSync.Add(renlelixOption);
+								renlelixOption = new NKFieldOption(field, optionId);
+								changed = true;
 							}
+							optionsBeforeSync.Remove(renlelixOption);
 
-							renlelixOption.label = option["label"].ToObject<string>();
-							renlelixOption.value = option["value"].ToObject<string>();
+							renlelixOption.Set("name", option["label"].ToObject<string>());
+							renlelixOption.Set("slug", option["value"].ToObject<string>());
 
 							field.options.Add(renlelixOption);
-							renlelixOption.SaveLocally(transaction);
+							renlelixOption.Save(transaction);
 
 						} //FOR EACH OPTION IN CUSTOMIZATION
 					}

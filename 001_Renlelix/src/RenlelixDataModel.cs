@@ -39,8 +39,8 @@ namespace Renlelix {
 		/// again does not query the database. Fields added later are not seen by this instance or
 		/// by any cache built from it.
 		/// </summary>
-		private IEnumerable<NKField> _fields = null;
-		public IEnumerable<NKField> fields {
+		private List<NKField> _fields = null;
+		public List<NKField> fields {
 			get {
 				if (_fields is null) {
 					_fields = NKField.GetAllFieldsForChannel (this).ToList();

@@ -1,0 +1,42 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Renlelix;
+using Xunit;
+
+namespace Renlelix.Tests
+{
+    [Collection("Kit")]
+    public class CloudTests
+    {
+        readonly KitFixture _kit;
+
+        public CloudTests(KitFixture kit)
+        {
+            _kit = kit;
+        }
+
+        [Fact]
+        public async Task LikeAndUnlikeGiveTheNewCount()
+        {
+            int likes = (int)_kit.Server.Entry("spelfiches", "f005")["likes"];
+            var parameters = new Dictionary<string, object> { { "id", "f005" } };
+
+            Assert.Equal(likes + 1, await NKCloud.InvokeFunctionAsync<int>("like", parameters));
+            Assert.Equal(likes, await NKCloud.InvokeFunctionAsync<int>("unlike", parameters));
+        }
+
+        [Fact]
+        public async Task ServerErrorsBecomeNKExceptions()
+        {
+            var withoutKey = new NKHttpConnection(null, null);
+            var unauthorized = await Assert.ThrowsAsync<NKException>(() => withoutKey.GetAsync(NKHttpEndpoints.Channels()));
+            Assert.Equal(NKException.ErrorCode.NotAuthorized, unauthorized.Code);
+
+            var invalid = await Assert.ThrowsAsync<NKException>(() => new Game().SaveAsync());
+            Assert.Equal(NKException.ErrorCode.ValidationFailed, invalid.Code);
+
+            var missing = await Assert.ThrowsAsync<NKException>(() => new NKQuery<NKObject>("nothing").UseCloudDataStore().FindAsync());
+            Assert.Equal(NKException.ErrorCode.InternalServerError, missing.Code);
+        }
+    }
+}
