@@ -4,7 +4,9 @@ using System;
 
 using Xamarin.Forms;
 
+#if __ANDROID__
 using Android.Graphics;
+#endif
 
 #endregion
 
@@ -79,6 +81,7 @@ namespace Spelfiches.Helpers
 			);
 		}
 
+#if __ANDROID__
 		public global::Android.Graphics.Color ToAndroidColor()
 		{
 			return global::Android.Graphics.Color.Rgb (
@@ -96,6 +99,7 @@ namespace Spelfiches.Helpers
 		{
 			return color.ToAndroidColor();
 		}
+#endif
 
 		#endregion
 	}

@@ -10,7 +10,7 @@ using Spelfiches.Views;
 using Spelfiches.Helpers;
 using Spelfiches.Helpers.Analytics;
 using Plugin.Settings;
-using Spelfiches.Helpers.Sounds;
+using static Spelfiches.Helpers.Sounds;
 
 namespace Spelfiches.ViewModels
 {

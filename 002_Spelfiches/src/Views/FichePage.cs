@@ -61,7 +61,7 @@ namespace Spelfiches.Views
 				}
 
 				// Analytics
-				Analytics.SharedManager.TrackEvent("usage", "shake_motion");
+				Helpers.Analytics.SharedManager.TrackEvent("usage", "shake_motion");
 			};
 		}
 			
@@ -548,7 +548,7 @@ namespace Spelfiches.Views
 			((NavigationPage)this.Parent).BarBackgroundColor = this.BarBackgroundColor;
 
 			// Analytics
-			Analytics.SharedManager.TrackScreen("FichePage", new Dictionary<string, string> {
+			Helpers.Analytics.SharedManager.TrackScreen("FichePage", new Dictionary<string, string> {
 				{ "fiche", ViewModel.Naam }
 			});
 		}

@@ -22,7 +22,7 @@ namespace Spelfiches.Views
 		public LoadingPage()
 		{
 
-			this.SetHasNavigationBar(false);
+			NavigationPage.SetHasNavigationBar(this, false);
 
 			relativeLayout = new RelativeLayout();
 

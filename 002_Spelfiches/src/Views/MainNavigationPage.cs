@@ -1,9 +1,11 @@
+#if __ANDROID__
 using Android.App;
 using Android.Content;
 using Android.OS;
 using Android.Runtime;
 using Android.Views;
 using Android.Widget;
+#endif
 using Spelfiches.Helpers;
 using Spelfiches.Views;
 using Xamarin.Forms;
@@ -17,7 +19,7 @@ namespace Spelfiches.Views
 	{
 		public MainNavigationPage() : base(new HomePage())
 		{
-			this.SetHasNavigationBar(true);
+			NavigationPage.SetHasNavigationBar(this, true);
 			BarBackgroundColor = Colors.DarkBlue.ToFormsColor();
 			BarTextColor = Color.White;
 		}

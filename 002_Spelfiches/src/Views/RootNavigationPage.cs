@@ -10,7 +10,7 @@ namespace Spelfiches.Views
 		/// </summary>
 		public RootNavigationPage() : base(new LoadingPage())
 		{
-			this.SetHasNavigationBar(false);
+			NavigationPage.SetHasNavigationBar(this, false);
 		}
 	}
 }
