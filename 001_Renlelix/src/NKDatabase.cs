@@ -5,6 +5,7 @@ using System.Data.Common;
 using System.Data.SQLite;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Renlelix
@@ -77,8 +78,8 @@ namespace Renlelix
 
     /// <summary>
     /// Commands given a transaction run on its own connection, inside one BEGIN ... COMMIT. The
-    /// connection is opened on the first command, so a transaction that is never used holds no
-    /// lock.
+    /// connection is opened, and the database's write gate taken, on the first command, so a
+    /// transaction that is never used holds nothing; the commit gives the gate back.
     /// </summary>
     internal class NKDbTransaction
     {
@@ -96,6 +97,7 @@ namespace Renlelix
             {
                 if (_connection == null)
                 {
+                    _database.WriteGate.Wait();
                     _connection = _database.OpenConnection();
                     NKDatabase.Execute(_connection, "BEGIN", new object[0]);
                 }
@@ -112,6 +114,7 @@ namespace Renlelix
                     NKDatabase.Execute(_connection, "COMMIT", new object[0]);
                     _connection.Dispose();
                     _connection = null;
+                    _database.WriteGate.Release();
                 }
             }
         }
@@ -127,6 +130,9 @@ namespace Renlelix
     /// The local SQLite store. It lives in the app's data folder; on the first start a preload
     /// database shipped beside the program (NKPersistence.PreloadDatabaseName) is copied there.
     /// Values bind to the positional "?" in order, and an array argument fills one "?" per element.
+    /// Reads share one connection; writes pass one at a time through the write gate, which a
+    /// transaction holds from its first command to its commit, so no write waits on SQLite's own
+    /// lock while holding the shared connection.
     /// </summary>
     internal class NKDatabase
     {
@@ -134,6 +140,8 @@ namespace Renlelix
 
         readonly string _path;
         readonly SQLiteConnection _connection;
+
+        internal readonly SemaphoreSlim WriteGate = new SemaphoreSlim(1, 1);
 
         public NKDatabase()
         {
@@ -239,9 +247,17 @@ namespace Renlelix
 
         public int ExecuteNonQuery(string query, params object[] args)
         {
-            lock (_connection)
+            WriteGate.Wait();
+            try
             {
-                return Execute(_connection, query, args);
+                lock (_connection)
+                {
+                    return Execute(_connection, query, args);
+                }
+            }
+            finally
+            {
+                WriteGate.Release();
             }
         }
 

@@ -178,24 +178,32 @@ namespace Spelfiches.Example
         }
 
         /// <summary>
-        /// Runs the main thread's work until nothing is queued and no request is under way for a
-        /// while, giving pages Appearing and Disappearing as they come and go.
+        /// Runs the main thread's work until, for a while, nothing is queued, no request is under
+        /// way and the app is not busy on another thread, giving pages Appearing and Disappearing
+        /// as they come and go.
         /// </summary>
         static void Settle()
         {
             var quiet = Stopwatch.StartNew();
+            var cpu = Environment.CpuUsage.TotalTime;
             while (quiet.Elapsed < QuietTime)
             {
-                if (AndroidDevice.PlatformServices.RunNext(TimeSpan.FromMilliseconds(20)) || NativeMessageHandler.Pending > 0)
+                var used = Environment.CpuUsage.TotalTime;
+                if (used - cpu > TimeSpan.FromMilliseconds(5))
                 {
                     quiet.Restart();
                 }
+                cpu = used;
                 if (Screen() != shown)
                 {
                     if (shown != null)
                         shown.SendDisappearing();
                     shown = Screen();
                     shown.SendAppearing();
+                    quiet.Restart();
+                }
+                if (AndroidDevice.PlatformServices.RunNext(TimeSpan.FromMilliseconds(20)) || NativeMessageHandler.Pending > 0)
+                {
                     quiet.Restart();
                 }
             }
