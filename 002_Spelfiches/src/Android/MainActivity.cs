@@ -3,14 +3,11 @@ using Android.App;
 using Android.Content.PM;
 using Android.OS;
 using SpelFiches.Android.Services;
-using SpelFiches.Android.Services.Implementations;
-using Spelfiches.Core.Services.Interfaces;
 using Application = Android.App.Application;
 using Xamarin.Forms.Platform.Android;
 using Xamarin.Forms;
 using HockeyApp;
 using Android.Content;
-using Spelfiches.Layout.Helpers;
 
 namespace Spelfiches.Android
 {

@@ -7,7 +7,9 @@ using Android.Graphics;
 using Android.Views;
 
 using Spelfiches.Controls;
+using Spelfiches.Android.Renderers;
 
+[assembly: ExportRenderer(typeof(TouchableImage), typeof(TouchableImageRenderer))]
 namespace Spelfiches.Android.Renderers
 {
     /// <summary>

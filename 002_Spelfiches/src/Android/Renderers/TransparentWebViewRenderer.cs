@@ -5,7 +5,9 @@ using Android.Content;
 using Android.Graphics;
 
 using Spelfiches.Helpers;
+using Spelfiches.Android.Renderers;
 
+[assembly: ExportRenderer(typeof(WebView), typeof(TransparentWebViewRenderer))]
 namespace Spelfiches.Android.Renderers
 {
     public class TransparentWebViewRenderer : WebViewRenderer

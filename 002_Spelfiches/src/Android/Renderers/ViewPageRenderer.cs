@@ -4,7 +4,9 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Spelfiches;
 using Android.Graphics.Drawables;
+using Spelfiches.Android.Renderers;
 
+[assembly: ExportRenderer(typeof(Spelfiches.Views.ViewPage), typeof(ViewPageRenderer))]
 namespace Spelfiches.Android.Renderers
 {
     public class ViewPageRenderer : PageRenderer
