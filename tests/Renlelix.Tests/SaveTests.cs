@@ -78,5 +78,20 @@ namespace Renlelix.Tests
             Assert.Equal("Alleen op de server", remote.Naam);
             _kit.Send(HttpMethod.Delete, "channels/spelfiches/entries/" + id);
         }
+
+        [Fact]
+        public void TheCacheForgetsTheLeastRecentlyUsedObject()
+        {
+            var cache = new LRUCache(2);
+            cache["a"] = new Game();
+            cache["b"] = new Game();
+            Assert.NotNull(cache["a"]);
+
+            cache["c"] = new Game();
+
+            Assert.Null(cache["b"]);
+            Assert.NotNull(cache["a"]);
+            Assert.NotNull(cache["c"]);
+        }
     }
 }
