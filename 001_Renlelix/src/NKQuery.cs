@@ -91,11 +91,7 @@ namespace Renlelix
         public T First()
         {
             _limit = 1;
-            if (_useLocalDataStore)
-            {
-                var entry = LocalQuery().First();
-                return entry == null ? null : (T)NKObject.InitializeWithEntry(_className, entry);
-            }
+            // A local query completes at once, so only a server query blocks here.
             return FindAsync().GetAwaiter().GetResult().FirstOrDefault();
         }
 
