@@ -79,7 +79,8 @@ namespace Renlelix
     /// <summary>
     /// Commands given a transaction run on its own connection, inside one BEGIN ... COMMIT. The
     /// connection is opened, and the database's write gate taken, on the first command, so a
-    /// transaction that is never used holds nothing; the commit gives the gate back.
+    /// transaction that is never used holds nothing; the commit or the rollback gives the gate
+    /// back.
     /// </summary>
     internal class NKDbTransaction
     {
@@ -107,11 +108,24 @@ namespace Renlelix
 
         public void Commit()
         {
+            End("COMMIT");
+        }
+
+        /// <summary>
+        /// Drops every write made in the transaction.
+        /// </summary>
+        public void Rollback()
+        {
+            End("ROLLBACK");
+        }
+
+        void End(string statement)
+        {
             lock (this)
             {
                 if (_connection != null)
                 {
-                    NKDatabase.Execute(_connection, "COMMIT", new object[0]);
+                    NKDatabase.Execute(_connection, statement, new object[0]);
                     _connection.Dispose();
                     _connection = null;
                     _database.WriteGate.Release();

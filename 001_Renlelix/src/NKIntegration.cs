@@ -169,10 +169,10 @@ namespace Renlelix
 		public async Task<bool> SynchronizeChannelAsync(String slug, bool refresh)
 		{
 			bool changed = true;
+			NKDbTransaction transaction = NKPersistence.SharedManager.GetTransaction();
 
 			try {
 				NKChannel channel = NKChannel.FindBySlug(slug);
-				NKDbTransaction transaction = NKPersistence.SharedManager.GetTransaction();
 
 				if (channel != null) {
 
@@ -212,8 +212,10 @@ namespace Renlelix
 				}
 			} catch (Exception e) {
 				// The exception is logged and swallowed, so one failing channel does not fault the
-				// Task.WhenAll that runs the others.
+				// Task.WhenAll that runs the others. The writes made so far are dropped, so the
+				// store is given back and the next run fetches the same window again.
 				NKLogger.Error("{0} Exception caught.", e);
+				transaction.Rollback();
 			}
 
 			return changed;
@@ -350,12 +352,11 @@ namespace Renlelix
 
 				if (storedChannel == null) {
 					storedChannel = new NKChannel(channel["id"].ToObject<string>());
-					changed = true;
 				}
 				channelsBeforeSync.Remove(storedChannel);
 
 				storedChannel.Set("slug", channel["slug"].ToObject<string>());
-				storedChannel.Save(transaction);
+				changed |= storedChannel.Save(transaction);
 
 				foreach (NKField field in storedChannel.fields) {
 					int indexOfStoredField = fieldsBeforeSync.IndexOf(field);
@@ -377,7 +378,6 @@ namespace Renlelix
 
 					if (field == null) {
 						field = new NKField(storedChannel, primaryKeyForField);
-						changed = true;
 					}
 					fieldsBeforeSync.Remove(field);
 
@@ -434,7 +434,7 @@ namespace Renlelix
 					field.Set("required", customization["required"].ToObject<bool>());
 
 					storedChannel.fields.Add(field);
-					field.Save(transaction);
+					changed |= field.Save(transaction);
 
 					foreach (NKFieldOption option in field.options) {
 						int indexOfStoredOption = optionsBeforeSync.IndexOf(option);
@@ -456,7 +456,6 @@ namespace Renlelix
 
 							if (renlelixOption == null) {
 								renlelixOption = new NKFieldOption(field, optionId);
-								changed = true;
 							}
 							optionsBeforeSync.Remove(renlelixOption);
 
@@ -464,7 +463,7 @@ namespace Renlelix
 							renlelixOption.Set("slug", option["value"].ToObject<string>());
 
 							field.options.Add(renlelixOption);
-							renlelixOption.Save(transaction);
+							changed |= renlelixOption.Save(transaction);
 
 						} //FOR EACH OPTION IN CUSTOMIZATION
 					}

@@ -531,7 +531,7 @@ namespace Renlelix
                         }
                         else if (fieldType == "multi_select") 
                         {
-                            IEnumerable<string> stringValues = (IEnumerable<string>) Convert.ChangeType(value, typeof(IEnumerable<string>));
+                            IEnumerable<string> stringValues = (IEnumerable<string>) value;
                             value = NKSelect.FromIdsOrValues(_className, key, stringValues);
                         } 
                         else if (fieldType == "belongs_to")

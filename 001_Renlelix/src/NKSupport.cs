@@ -339,9 +339,14 @@ namespace Renlelix
             return CreateRelation(className, parent, key, new List<NKObject>());
         }
 
+        /// <summary>
+        /// Builds the NKRelation&lt;T&gt; of the class registered for className, so that
+        /// NKObject.GetRelation&lt;T&gt; can take it.
+        /// </summary>
         internal static NKRelation CreateRelation(string className, NKObject parent, string key, IEnumerable<NKObject> objects)
         {
-            var relation = new NKRelation(className, parent, key);
+            var type = typeof(NKRelation<>).MakeGenericType(NKObject.GetType(className));
+            var relation = (NKRelation)Activator.CreateInstance(type, className, parent, key);
             relation._objects.AddRange(objects);
             return relation;
         }

@@ -286,8 +286,8 @@ namespace RenlelixServer
         }
 
         /// <summary>
-        /// An entry in the JSON shapes that the kit reads: Select, MultiSelect, File and
-        /// Reference objects for those fields.
+        /// An entry in the JSON shapes that the kit reads: Select, MultiSelect, File, Reference
+        /// and Relation objects for those fields.
         /// </summary>
         JObject Render(JObject channel, JObject entry, HttpListenerRequest request)
         {
@@ -318,6 +318,12 @@ namespace RenlelixServer
                         break;
                     case "has_one":
                         json[name] = new JObject { { "__type", "Reference" }, { "className", field["reference"] }, { "id", value } };
+                        break;
+                    case "has_many":
+                        json[name] = new JObject {
+                            { "__type", "Relation" },
+                            { "className", field["reference"] },
+                            { "objects", new JArray(value.Select(id => new JObject { { "id", id } })) } };
                         break;
                     default:
                         json[name] = value;

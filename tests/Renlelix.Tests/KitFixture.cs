@@ -91,13 +91,27 @@ namespace Renlelix.Tests
 
         public static RenlelixServer.Server StartServer(string dataFile)
         {
+            var server = new RenlelixServer.Server(dataFile, FreePort());
+            server.Start();
+            return server;
+        }
+
+        public static int FreePort()
+        {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            var server = new RenlelixServer.Server(dataFile, port);
-            server.Start();
-            return server;
+            return port;
+        }
+
+        /// <summary>
+        /// Points the kit at another server, as InitializeWithToken reads the endpoint.
+        /// </summary>
+        public static void UseEndpoint(string endpoint)
+        {
+            Environment.SetEnvironmentVariable("RENLELIX_ENDPOINT", endpoint);
+            RenlelixKit.InitializeWithToken("test-token");
         }
 
         /// <summary>

@@ -50,6 +50,9 @@ namespace Renlelix.Tests
             var news = await new NKQuery<NewsItem>().WhereEqualTo("objectId", "n001").FirstAsync();
             var linked = news.Get<Game>("spelfiche");
             Assert.Equal("Vlaggenroof", linked.Naam);
+            Assert.Equal(new[] { "f004", "f006" }, news.GetRelation<Game>("spelen").GetObjectIds());
+            var newsFromServer = await new NKQuery<NewsItem>().UseCloudDataStore().WhereEqualTo("objectId", "n001").FirstAsync();
+            Assert.Equal(new[] { "f004", "f006" }, newsFromServer.GetRelation<Game>("spelen").GetObjectIds());
 
             Assert.Contains("Voor kinderen", NKObject.GetPossibleFieldOptionValues<Game>("leeftijd"));
             Assert.Contains("l04", NKObject.GetPossibleFieldOptionIds<Game>("leeftijd"));

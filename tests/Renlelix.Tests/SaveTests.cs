@@ -23,11 +23,16 @@ namespace Renlelix.Tests
             game.Set("naam", "Estafette");
             game.Set("type", "Denkspel");
             game.Set("likes", 4);
+            game.Set("terrein", new[] { "Buiten", "forest" });
             await game.SaveAsync();
 
             Assert.NotNull(game.objectId);
-            Assert.Equal("s02", (string)_kit.Server.Entry("spelfiches", game.objectId)["type"]);
-            Assert.Equal("Denkspel", (await new NKQuery<Game>().WhereEqualTo("objectId", game.objectId).FirstAsync()).Type);
+            var created = _kit.Server.Entry("spelfiches", game.objectId);
+            Assert.Equal("s02", (string)created["type"]);
+            Assert.Equal(new[] { "r01", "r07" }, created["terrein"].ToObject<string[]>());
+            var createdLocally = await new NKQuery<Game>().WhereEqualTo("objectId", game.objectId).FirstAsync();
+            Assert.Equal("Denkspel", createdLocally.Type);
+            Assert.Equal(new[] { "Buiten", "forest" }, createdLocally.Get<string[]>("terrein"));
 
             game.Set("type", "s03");
             Assert.Equal(5, game.Increment("likes"));

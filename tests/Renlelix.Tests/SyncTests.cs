@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -47,28 +48,57 @@ namespace Renlelix.Tests
         [Fact]
         public async Task ANewFieldWidensTheChannelTable()
         {
+            await SyncWithChangedFields(
+                fields => fields.Add(new JObject { { "name", "duur" }, { "type", "integer" }, { "required", false } }),
+                () =>
+                {
+                    Assert.Contains("duur", NKPersistence.SharedManager.GetTableSchemaForClassName("spelfiches").Keys);
+                    Assert.Equal("integer", NKPersistence.SharedManager.GetChannelForClassName("spelfiches").GetFieldType("duur"));
+                });
+            Assert.Null(NKField.Find("spelfiches_duur"));
+        }
+
+        [Fact]
+        public async Task ARenamedOptionOrARetypedFieldIsSeenAfterTheNextSync()
+        {
+            await SyncWithChangedFields(
+                fields =>
+                {
+                    fields.Single(f => (string)f["name"] == "materiaal")["type"] = "string";
+                    fields.Single(f => (string)f["name"] == "type")["options"][0]["label"] = "Rennend spel";
+                },
+                () =>
+                {
+                    Assert.Equal("string", NKPersistence.SharedManager.GetChannelForClassName("spelfiches").GetFieldType("materiaal"));
+                    Assert.Contains("Rennend spel", NKObject.GetPossibleFieldOptionValues<Game>("type"));
+                });
+            Assert.Contains("Actief spel", NKObject.GetPossibleFieldOptionValues<Game>("type"));
+        }
+
+        /// <summary>
+        /// Syncs against a server whose spelfiches fields are changed as given, checks, then
+        /// syncs against the fixture's server again.
+        /// </summary>
+        async Task SyncWithChangedFields(Action<JArray> change, Action check)
+        {
             var data = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.json")));
-            ((JArray)data["channels"][0]["customizations"]).Add(new JObject { { "name", "duur" }, { "type", "integer" }, { "required", false } });
+            change((JArray)data["channels"][0]["customizations"]);
             string file = Path.GetTempFileName();
             File.WriteAllText(file, data.ToString());
-            using (var wider = KitFixture.StartServer(file))
+            using (var changed = KitFixture.StartServer(file))
             {
                 try
                 {
-                    Environment.SetEnvironmentVariable("RENLELIX_ENDPOINT", wider.Endpoint);
-                    RenlelixKit.InitializeWithToken("test-token");
+                    KitFixture.UseEndpoint(changed.Endpoint);
                     Assert.True(await RenlelixKit.SynchronizeAsync());
-                    Assert.Contains("duur", NKPersistence.SharedManager.GetTableSchemaForClassName("spelfiches").Keys);
-                    Assert.Equal("integer", NKPersistence.SharedManager.GetChannelForClassName("spelfiches").GetFieldType("duur"));
+                    check();
                 }
                 finally
                 {
-                    Environment.SetEnvironmentVariable("RENLELIX_ENDPOINT", _kit.Server.Endpoint);
-                    RenlelixKit.InitializeWithToken("test-token");
+                    KitFixture.UseEndpoint(_kit.Server.Endpoint);
                 }
             }
             Assert.True(await RenlelixKit.SynchronizeAsync());
-            Assert.Null(NKField.Find("spelfiches_duur"));
         }
 
         [Fact]
@@ -86,6 +116,65 @@ namespace Renlelix.Tests
             _kit.Send(HttpMethod.Delete, "channels/spelfiches/entries/" + id);
             await NKIntegration.SharedManager.SynchronizeChannelAsync("spelfiches");
             Assert.Null(await new NKQuery<Game>().WhereEqualTo("objectId", id).FirstAsync());
+        }
+
+        [Fact]
+        public async Task AFailedPullKeepsNoneOfItsWritesAndTheNextSyncFetchesItsWindowAgain()
+        {
+            var before = NKChannel.FindBySlug("spelfiches").last_sync;
+            int liked = (await new NKQuery<Game>().WhereEqualTo("objectId", "f005").FirstAsync()).Get<int>("likes");
+            int likes = (int)_kit.Send(HttpMethod.Post, "functions/like", new JObject { { "id", "f005" } });
+            using (var proxy = StartProxyFailingDeletedEntries(_kit.Server.Endpoint))
+            {
+                try
+                {
+                    KitFixture.UseEndpoint(proxy.Prefixes.Single());
+                    await NKIntegration.SharedManager.SynchronizeChannelAsync("spelfiches");
+                }
+                finally
+                {
+                    KitFixture.UseEndpoint(_kit.Server.Endpoint);
+                }
+            }
+            Assert.Equal(liked, (await new NKQuery<Game>().WhereEqualTo("objectId", "f005").FirstAsync()).Get<int>("likes"));
+            Assert.Equal(before, NKChannel.FindBySlug("spelfiches").last_sync);
+
+            var sync = Task.Run(() => RenlelixKit.SynchronizeAsync());
+            Assert.Same(sync, await Task.WhenAny(sync, Task.Delay(TimeSpan.FromSeconds(30))));
+            Assert.Equal(likes, (await new NKQuery<Game>().WhereEqualTo("objectId", "f005").FirstAsync()).Get<int>("likes"));
+        }
+
+        /// <summary>
+        /// Passes the kit's requests on to the server, but answers the deleted entries with 503.
+        /// </summary>
+        static HttpListener StartProxyFailingDeletedEntries(string endpoint)
+        {
+            var listener = new HttpListener();
+            listener.Prefixes.Add(string.Format("http://127.0.0.1:{0}/", KitFixture.FreePort()));
+            listener.Start();
+            Task.Run(async () =>
+            {
+                using (var client = new HttpClient())
+                {
+                    while (listener.IsListening)
+                    {
+                        var context = await listener.GetContextAsync();
+                        if (context.Request.Url.AbsolutePath.EndsWith("/deleted_entries"))
+                        {
+                            context.Response.StatusCode = 503;
+                        }
+                        else
+                        {
+                            var request = new HttpRequestMessage(HttpMethod.Get, endpoint + context.Request.Url.PathAndQuery.TrimStart('/'));
+                            request.Headers.Add("X-Renlelix-Key", context.Request.Headers["X-Renlelix-Key"]);
+                            byte[] body = await (await client.SendAsync(request)).Content.ReadAsByteArrayAsync();
+                            context.Response.OutputStream.Write(body, 0, body.Length);
+                        }
+                        context.Response.Close();
+                    }
+                }
+            });
+            return listener;
         }
 
         [Fact]
