@@ -87,8 +87,9 @@ namespace Spelfiches.Example
                         list.SelectedItem = item;
                     break;
                 case "pull":
-                    // Only the sheet on screen (the page's own binding context) can be pulled, and
-                    // only towards a game that exists.
+                    // What NavigatableScrollViewRenderer does on a phone: only the sheet on screen
+                    // (the page's own binding context) can be pulled, and only towards a game that
+                    // exists.
                     var sheet = Views(page).OfType<NavigatableScrollView>().First(v => v.BindingContext == page.BindingContext);
                     if (argument == "down" && sheet.HasNextPage)
                         sheet.DidPullAtBottom();
