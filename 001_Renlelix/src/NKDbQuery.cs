@@ -177,19 +177,22 @@ namespace Renlelix
                             q = String.Format("[{0}] <= ?", key);
                             break;
                         case OperatorType.NKContainedIn:
-                            // The value must be enumerable as objects; an empty or null list
-                            // yields an empty condition and no parameter.
+                            // The value may be any collection, of references or of values; an
+                            // empty or null list yields an empty IN list, which matches no row,
+                            // and no parameter.
                             int count = 0;
                             if (value != null) {
                                 // Only the count is read here; the collection itself is added as
-                                // one parameter further down.
-                                count = ((IEnumerable<object>)kvp.Value).ToArray().Length;
+                                // one parameter further down, and the database binds each of its
+                                // elements to its own placeholder.
+                                count = ((System.Collections.IEnumerable)kvp.Value).Cast<object>().Count();
                             }
                             if (count > 0) {
                                 string[] questionMarks = Enumerable.Repeat("?", count).ToArray();
                                 q = String.Format("[{0}] IN ({1})", key, String.Join(", ", questionMarks));
                             }
                             else {
+                                q = String.Format("[{0}] IN ()", key);
                                 value = null;
                             }
                             break;
@@ -281,9 +284,9 @@ namespace Renlelix
 
         public async Task<int> CountAsync()
         {
-            // Counting uses the current paging and sorting too, so a set limit or skip changes the
-            // count.
-            string queryString = GetQuery("COUNT(*)");
+            // Counting leaves out the paging and sorting, so a set limit or skip does not change
+            // the count of matching rows.
+            string queryString = new NKDbQuery<T>(_tableName) { _where = _where }.GetQuery("COUNT(*)");
             return await NKPersistence.SharedManager.ExecuteScalarAsync<int>(queryString, _whereParams);
         }
 

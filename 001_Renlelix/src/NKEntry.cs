@@ -159,9 +159,13 @@ namespace Renlelix
 			}
 		}
 
-		private DateTime ConvertToDate(Object value)
+		private DateTime? ConvertToDate(Object value)
 		{
-			// A null value throws here, since GetType is called on it.
+			// A null value stays null, so a row without a date stores none.
+			if (value == null)
+			{
+				return null;
+			}
 			if (value.GetType() == typeof(DateTime))
 			{
 				return (DateTime)value;

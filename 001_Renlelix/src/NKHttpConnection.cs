@@ -81,9 +81,8 @@ internal class NKHttpConnection
             // Need to fetch all the resources.
             var resultObjects = ParseJSON(text).ToObject<JArray>();
 
-            // The recursive call takes the default GetAsync overload, so later pages use
-            // CancellationToken.None and only the first request sees the caller's token.
-            var ret = await GetAsync(nextUrl);
+            // The recursive call passes the caller's token on, so every page can be cancelled.
+            var ret = await GetAsync(nextUrl, cancellationToken);
             var jArray = ret.Children();
             foreach (var item in jArray)
             {
@@ -201,11 +200,11 @@ internal class NKHttpConnection
         NKLogger.Info("HTTP {0} {1}", verb, url);
         if (data != null)
         {
-            // Always trace data for migration
-            NKLogger.Info("Data {0}", ConvertToJson(data));
+            // Only the field names are traced; the values may hold credentials or personal data.
+            NKLogger.Info("Data {0}", String.Join(", ", data.Keys));
         }
 
-        var response = await client.SendAsync(request);
+        var response = await client.SendAsync(request, cancellationToken);
         // CheckValidResponse throws on a failed status before HideNetworkActivityIndicator runs,
         // so Show and Hide are paired only on success.
         CheckValidResponse(response, verb, url);

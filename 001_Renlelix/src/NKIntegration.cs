@@ -137,8 +137,9 @@ namespace Renlelix
 				products = await productsTask;
 			}
 
+			// With no configuration downloaded there is nothing to save, and the stored one stays.
 			JToken configuration = MergeConfigurations(channels, customers, products);
-			changed = await SaveConfigAsync(configuration);
+			changed = configuration != null && await SaveConfigAsync(configuration);
 
 			return changed;
 		}
@@ -175,6 +176,9 @@ namespace Renlelix
 				NKChannel channel = NKChannel.FindBySlug(slug);
 
 				if (channel != null) {
+					// The sync mark is taken before the fetch, so an entry changed on the server
+					// while this pull runs is fetched again by the next one.
+					DateTime syncStart = DateTime.Now;
 
 					NKQuery<NKObject> query = NKObject.GetQuery(slug).PerPage(100).UseCloudDataStore();
 					// An incremental pull uses greater-or-equal, so an entry updated at the same
@@ -207,7 +211,7 @@ namespace Renlelix
 					// last_sync is stamped only after the commit. If any earlier step throws, the
 					// old value stays and the next run fetches the same window again.
 					await transaction.CommitAsync();
-					channel.Set("last_sync", DateTime.Now);
+					channel.Set("last_sync", syncStart);
 					await channel.SaveAsync();
 				}
 			} catch (Exception e) {
@@ -264,7 +268,8 @@ namespace Renlelix
 			if (NKManager.SharedManager.cacheAllDataTypes) {
 				return NKPersistence.SharedManager.GetAllDataTypes();
 			} else {
-				return NKManager.SharedManager.cachedDataTypes;
+				// A null list means no type is cached, so nothing is synchronized.
+				return NKManager.SharedManager.cachedDataTypes ?? Enumerable.Empty<string>();
 			}
 		}
 

@@ -35,8 +35,8 @@ namespace Renlelix
         /// Caches the field name for each subclass property, so the NKFieldName attribute is looked
         /// up only once.
         /// </summary>
-        static readonly IDictionary<Tuple<Type, string>, string> _properties = new Dictionary<Tuple<Type, string>, string>();
-        static readonly IDictionary<Type, IDictionary<string, string>> _mappedProperties = new Dictionary<Type, IDictionary<string, string>>();
+        static readonly IDictionary<Tuple<Type, string>, string> _properties = new System.Collections.Concurrent.ConcurrentDictionary<Tuple<Type, string>, string>();
+        static readonly IDictionary<Type, IDictionary<string, string>> _mappedProperties = new System.Collections.Concurrent.ConcurrentDictionary<Type, IDictionary<string, string>>();
 
         #endregion
 
@@ -696,21 +696,24 @@ namespace Renlelix
         /// </summary>
         public int Increment(string key, int amount)
         {
-            int x;
-            if (TryGetValue(key, out x))
+            lock (mutex)
             {
-                // Two increments before a save are merged by AddAtomicOperation into one
-                // operation. For example, a stored 5 followed by Increment(key, 2) queues +2,
-                // makes the local value 7 and returns 7.
-                var operation = new NKOperation(amount);
-                AddAtomicOperation(key, operation);
-                int result = amount + x;
-                _values[key] = result;
-                return result;
-            }
-            else
-            {
-                return amount;
+                int x;
+                if (TryGetValue(key, out x))
+                {
+                    // Two increments before a save are merged by AddAtomicOperation into one
+                    // operation. For example, a stored 5 followed by Increment(key, 2) queues +2,
+                    // makes the local value 7 and returns 7.
+                    var operation = new NKOperation(amount);
+                    AddAtomicOperation(key, operation);
+                    int result = amount + x;
+                    _values[key] = result;
+                    return result;
+                }
+                else
+                {
+                    return amount;
+                }
             }
         }
         #endregion

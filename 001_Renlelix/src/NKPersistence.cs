@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Threading.Tasks;
@@ -18,17 +19,17 @@ namespace Renlelix
                 // Double-checked lock: the unlocked test skips locking once set up; the second
                 // test inside the lock stops two threads that both saw null from each building an
                 // instance.
-                if (_instance == null)
+                if (_instance == null || !_instance._ready)
                 {
                     lock (_singleton)
                     {
                         if (_instance == null)
                         {
                             _instance = new NKPersistence();
-                            // SetupDatabase runs inside the lock before the getter returns, but
-                            // _instance is assigned first, so another thread can see a non-null
-                            // instance whose tables are not yet configured. Ready reports when
-                            // setup has finished.
+                            // SetupDatabase runs inside the lock before the getter returns.
+                            // _instance is assigned first, because setup itself reads the tables
+                            // through this getter on the same thread; any other thread finds the
+                            // instance not Ready yet and waits for the lock until setup is done.
                             _instance.SetupDatabase();
                         }
                     }
@@ -151,10 +152,12 @@ namespace Renlelix
 
         private static volatile NKPersistence _instance;
         private NKDatabase _database;
-        private bool _ready;
-        private Dictionary<string, NKChannel> _channelCache = new Dictionary<string, NKChannel>();
-        private Dictionary<string, string> _tableNameCache = new Dictionary<string, string>();
-        private Dictionary<string, string> _inverseTableNameCache = new Dictionary<string, string>();
+        private volatile bool _ready;
+        // Concurrent maps, as a configuration refresh rewrites them while other threads look up
+        // channels.
+        private ConcurrentDictionary<string, NKChannel> _channelCache = new ConcurrentDictionary<string, NKChannel>();
+        private ConcurrentDictionary<string, string> _tableNameCache = new ConcurrentDictionary<string, string>();
+        private ConcurrentDictionary<string, string> _inverseTableNameCache = new ConcurrentDictionary<string, string>();
         /// <summary>
         /// Holds at most 1024 entries.
         /// </summary>

@@ -109,8 +109,8 @@ namespace Renlelix
 				try
 				{
 					// Only an InvalidCastException yields default(T); other conversion failures
-					// propagate to the caller.
-					return (T)Convert.ChangeType(value, typeof(T));
+					// propagate to the caller. A nullable T converts to its underlying type.
+					return (T)Convert.ChangeType(value, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T));
 				}
 				catch(InvalidCastException)
 				{
@@ -132,6 +132,12 @@ namespace Renlelix
 				// Must run before GetSqlForSaving: it drops non-column keys from _changes, so the
 				// SQL then names exactly the fields that have parameters, in the same order.
 				var parameters = GetParamsForSaving();
+				if (_changes.Count == 0)
+				{
+					// Only keys that are no columns had changed, so there is nothing to write.
+					ResetChanges();
+					return false;
+				}
 				var sql = GetSqlForSaving();
 				if (transaction != null)
 				{
@@ -189,6 +195,11 @@ namespace Renlelix
 			if (_hasChanges)
 			{
 				var parameters = GetParamsForSaving();
+				if (_changes.Count == 0)
+				{
+					ResetChanges();
+					return false;
+				}
 				var sql = GetSqlForSaving();
 				if (transaction != null)
 				{
@@ -280,8 +291,9 @@ namespace Renlelix
 			if (_persisted)
 			{
 				var primaryKey = PrimaryKey();
-				// Appended last to fill the trailing "WHERE [key] = ?" of the UPDATE.
-				parameters.Add(Get(primaryKey));
+				// Appended last to fill the trailing "WHERE [key] = ?" of the UPDATE. A changed key
+				// matches the row by the value it had when the record was loaded or last saved.
+				parameters.Add(_oldValues != null && _oldValues.ContainsKey(primaryKey) ? _oldValues[primaryKey] : Get(primaryKey));
 			}
 			
 			return parameters;
@@ -296,8 +308,10 @@ namespace Renlelix
 				_oldValues = new Dictionary<string, object>();
 			
 			// Captures the value before the property is overwritten; Set calls this before
-			// SetValue.
-			_oldValues[field] = Get(field);
+			// SetValue. Only the first change of a field since the last save records it, so the
+			// stored value is kept.
+			if (!_oldValues.ContainsKey(field))
+				_oldValues[field] = Get(field);
 			_changes[field] = value;
 		}
 

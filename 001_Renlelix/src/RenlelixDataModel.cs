@@ -623,7 +623,7 @@ namespace Renlelix {
 		}
 
 		public static NKFieldOption Find(string primaryKey) {
-			NKDbQuery<NKFieldOption> query = new NKDbQuery<NKFieldOption> (tableName).Where("[primaryKey] = ?", primaryKey);
+			NKDbQuery<NKFieldOption> query = new NKDbQuery<NKFieldOption> (tableName).Where("[objectId] = ?", primaryKey);
 			return query.First ();
 		}
 
@@ -633,7 +633,7 @@ namespace Renlelix {
 		}
 
 		public static IEnumerable<NKFieldOption> GetAllOptionIds() {
-			NKDbQuery<NKFieldOption> query = new NKDbQuery<NKFieldOption> (tableName).Only ("primaryKey");
+			NKDbQuery<NKFieldOption> query = new NKDbQuery<NKFieldOption> (tableName).Only ("objectId");
 			return query.All ();
 		}
 

@@ -1,4 +1,9 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using Renlelix;
 using Xunit;
@@ -37,6 +42,22 @@ namespace Renlelix.Tests
 
             var missing = await Assert.ThrowsAsync<NKException>(() => new NKQuery<NKObject>("nothing").UseCloudDataStore().FindAsync());
             Assert.Equal(NKException.ErrorCode.InternalServerError, missing.Code);
+
+            // A server that never answers: cancelling the request ends it at once.
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            try
+            {
+                var cancel = new CancellationTokenSource(TimeSpan.FromMilliseconds(200));
+                var clock = Stopwatch.StartNew();
+                string url = string.Format("http://127.0.0.1:{0}/channels", ((IPEndPoint)silent.LocalEndpoint).Port);
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => NKHttpConnection.SharedManager.GetAsync(url, cancel.Token));
+                Assert.True(clock.Elapsed < TimeSpan.FromSeconds(10));
+            }
+            finally
+            {
+                silent.Stop();
+            }
         }
     }
 }

@@ -26,10 +26,15 @@ namespace Renlelix.Tests
 
             var liked = await new NKQuery<Game>().UseLocalDataStore().WhereContainedIn("objectId", new[] { "f003", "f006", "" }).FindAsync();
             Assert.Equal(new[] { "f003", "f006" }, liked.Select(g => g.objectId).OrderBy(i => i));
+            Assert.Empty(await new NKQuery<Game>().UseLocalDataStore().WhereContainedIn("objectId", new string[0]).FindAsync());
+            Assert.Equal(0, await new NKQuery<Game>().UseLocalDataStore().WhereEqualTo("type", "s01").WhereContainedIn("objectId", new string[0]).CountAsync());
+            var byLikes = await new NKQuery<Game>().UseLocalDataStore().WhereEqualTo("likes.in", new[] { 12 }).FindAsync();
+            Assert.Contains("f001", byLikes.Select(g => g.objectId));
 
             var first = await new NKQuery<Game>().UseLocalDataStore().Skip(0).Limit(1).FirstAsync();
             var second = await new NKQuery<Game>().UseLocalDataStore().Skip(1).Limit(1).FirstAsync();
             Assert.NotEqual(first.objectId, second.objectId);
+            Assert.Equal(await new NKQuery<Game>().UseLocalDataStore().CountAsync(), await new NKQuery<Game>().UseLocalDataStore().Skip(1).Limit(1).CountAsync());
         }
 
         [Fact]

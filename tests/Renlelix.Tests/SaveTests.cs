@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -24,7 +26,18 @@ namespace Renlelix.Tests
             game.Set("type", "Denkspel");
             game.Set("likes", 4);
             game.Set("terrein", new[] { "Buiten", "forest" });
-            await game.SaveAsync();
+            var log = new StringWriter();
+            var standardError = Console.Error;
+            Console.SetError(log);
+            try
+            {
+                await game.SaveAsync();
+            }
+            finally
+            {
+                Console.SetError(standardError);
+            }
+            Assert.DoesNotContain("Estafette", log.ToString());
 
             Assert.NotNull(game.objectId);
             var created = _kit.Server.Entry("spelfiches", game.objectId);
@@ -74,6 +87,10 @@ namespace Renlelix.Tests
             var local = (Game)NKObject.InitializeWithObjectId<Game>(entry.objectId).FetchFromCache();
             await local.FetchAsync();
             Assert.Equal("Alleen lokaal", local.Naam);
+            entry.Set("objectId", "local00000000000000000002");
+            entry.Save();
+            Assert.Null(NKEntry.Find("spelfiches", "local00000000000000000001"));
+            Assert.Equal("Alleen lokaal", NKEntry.Find("spelfiches", "local00000000000000000002").Get("naam"));
             entry.Destroy();
 
             string id = (string)_kit.Send(HttpMethod.Post, "channels/spelfiches/entries", new JObject { { "naam", "Alleen op de server" } })["id"];

@@ -43,6 +43,24 @@ namespace Renlelix.Tests
             Assert.Equal(fields, NKField.GetAllFields().Count());
             Assert.Equal(options, NKFieldOption.GetAllOptions().Count());
             Assert.Equal("spelfiches", NKField.Find("nieuws_spelfiche").reference);
+            Assert.Equal("spelfiches_type", NKFieldOption.Find("s01").fieldId);
+            Assert.Contains("s01", NKFieldOption.GetAllOptionIds().Select(o => o.objectId));
+
+            // A sync whose configuration download fails keeps the stored configuration.
+            using (var proxy = StartProxy(_kit.Server.Endpoint, path => path.EndsWith("/channels"), path => { }))
+            {
+                try
+                {
+                    KitFixture.UseEndpoint(proxy.Prefixes.Single());
+                    await RenlelixKit.SynchronizeAsync();
+                }
+                finally
+                {
+                    KitFixture.UseEndpoint(_kit.Server.Endpoint);
+                }
+            }
+            Assert.Equal(2, NKChannel.GetAllChannels().Count());
+            Assert.Equal(fields, NKField.GetAllFields().Count());
         }
 
         [Fact]
@@ -111,11 +129,57 @@ namespace Renlelix.Tests
             await NKIntegration.SharedManager.SynchronizeChannelAsync("spelfiches");
             Assert.Equal(likes, (await new NKQuery<Game>().WhereEqualTo("objectId", "f007").FirstAsync()).Get<int>("likes"));
             Assert.NotNull(await new NKQuery<Game>().WhereEqualTo("objectId", id).FirstAsync());
-            Assert.True(NKChannel.FindBySlug("spelfiches").last_sync > before);
+            var channel = NKChannel.FindBySlug("spelfiches");
+            Assert.True(channel.last_sync > before);
+            Assert.Equal(channel.last_sync, channel.Get<DateTime?>("last_sync"));
 
             _kit.Send(HttpMethod.Delete, "channels/spelfiches/entries/" + id);
             await NKIntegration.SharedManager.SynchronizeChannelAsync("spelfiches");
             Assert.Null(await new NKQuery<Game>().WhereEqualTo("objectId", id).FirstAsync());
+
+            // Without channels kept offline there is nothing to pull.
+            var cached = NKManager.SharedManager.cachedDataTypes;
+            NKManager.SharedManager.cachedDataTypes = null;
+            try
+            {
+                Assert.False(await NKIntegration.SharedManager.SynchronizeDataAsync());
+            }
+            finally
+            {
+                NKManager.SharedManager.cachedDataTypes = cached;
+            }
+        }
+
+        [Fact]
+        public async Task AnEntryLikedWhileAPullRunsComesWithTheNextPull()
+        {
+            int likes = 0;
+            bool liked = false;
+            Action<string> likeWhileAnswering = path =>
+            {
+                if (!liked && path.EndsWith("/spelfiches/entries"))
+                {
+                    liked = true;
+                    likes = (int)_kit.Send(HttpMethod.Post, "functions/like", new JObject { { "id", "f006" } });
+                    // The pull's own stamp falls in a later second than the like.
+                    Task.Delay(1100).Wait();
+                }
+            };
+            using (var proxy = StartProxy(_kit.Server.Endpoint, path => false, likeWhileAnswering))
+            {
+                try
+                {
+                    KitFixture.UseEndpoint(proxy.Prefixes.Single());
+                    await NKIntegration.SharedManager.SynchronizeChannelAsync("spelfiches");
+                }
+                finally
+                {
+                    KitFixture.UseEndpoint(_kit.Server.Endpoint);
+                }
+            }
+
+            await NKIntegration.SharedManager.SynchronizeChannelAsync("spelfiches");
+            Assert.Equal(likes, (await new NKQuery<Game>().WhereEqualTo("objectId", "f006").FirstAsync()).Get<int>("likes"));
         }
 
         [Fact]
@@ -124,7 +188,7 @@ namespace Renlelix.Tests
             var before = NKChannel.FindBySlug("spelfiches").last_sync;
             int liked = (await new NKQuery<Game>().WhereEqualTo("objectId", "f005").FirstAsync()).Get<int>("likes");
             int likes = (int)_kit.Send(HttpMethod.Post, "functions/like", new JObject { { "id", "f005" } });
-            using (var proxy = StartProxyFailingDeletedEntries(_kit.Server.Endpoint))
+            using (var proxy = StartProxy(_kit.Server.Endpoint, path => path.EndsWith("/deleted_entries"), path => { }))
             {
                 try
                 {
@@ -145,9 +209,10 @@ namespace Renlelix.Tests
         }
 
         /// <summary>
-        /// Passes the kit's requests on to the server, but answers the deleted entries with 503.
+        /// Passes the kit's requests on to the server, but answers those whose path fails says with
+        /// 503; answered runs with the path once the server's answer is in, before it is passed back.
         /// </summary>
-        static HttpListener StartProxyFailingDeletedEntries(string endpoint)
+        static HttpListener StartProxy(string endpoint, Func<string, bool> fails, Action<string> answered)
         {
             var listener = new HttpListener();
             listener.Prefixes.Add(string.Format("http://127.0.0.1:{0}/", KitFixture.FreePort()));
@@ -159,7 +224,7 @@ namespace Renlelix.Tests
                     while (listener.IsListening)
                     {
                         var context = await listener.GetContextAsync();
-                        if (context.Request.Url.AbsolutePath.EndsWith("/deleted_entries"))
+                        if (fails(context.Request.Url.AbsolutePath))
                         {
                             context.Response.StatusCode = 503;
                         }
@@ -168,6 +233,7 @@ namespace Renlelix.Tests
                             var request = new HttpRequestMessage(HttpMethod.Get, endpoint + context.Request.Url.PathAndQuery.TrimStart('/'));
                             request.Headers.Add("X-Renlelix-Key", context.Request.Headers["X-Renlelix-Key"]);
                             byte[] body = await (await client.SendAsync(request)).Content.ReadAsByteArrayAsync();
+                            answered(context.Request.Url.AbsolutePath);
                             context.Response.OutputStream.Write(body, 0, body.Length);
                         }
                         context.Response.Close();
@@ -182,6 +248,7 @@ namespace Renlelix.Tests
         {
             var stray = new NKEntry("spelfiches", "stray000000000000000001");
             stray.Set("naam", "Only here");
+            stray.Set("updatedAt", null);
             stray.Save();
 
             await NKIntegration.SharedManager.SynchronizeChannelAsync("spelfiches", true);
