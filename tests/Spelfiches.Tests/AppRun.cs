@@ -26,10 +26,28 @@ namespace Spelfiches.Tests
             probe.Stop();
             Server = new RenlelixServer.Server(Path.Combine(AppContext.BaseDirectory, "data.json"), port);
             Server.Start();
+            Endpoint = Server.Endpoint;
             DataFolder = Path.Combine(Path.GetTempPath(), "spelfiches-tests-" + Guid.NewGuid().ToString("N"));
         }
 
         public RenlelixServer.Server Server { get; private set; }
+
+        /// <summary>
+        /// The address the app is started against, the phone's server unless set otherwise.
+        /// </summary>
+        public string Endpoint { get; set; }
+
+        /// <summary>
+        /// An address on this machine where nothing listens, as for a phone without network.
+        /// </summary>
+        public static string Offline()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return string.Format("http://127.0.0.1:{0}/", port);
+        }
 
         public string DataFolder { get; private set; }
 
@@ -46,7 +64,7 @@ namespace Spelfiches.Tests
                 UseShellExecute = false
             };
             start.Environment["XDG_DATA_HOME"] = DataFolder;
-            start.Environment["RENLELIX_ENDPOINT"] = Server.Endpoint;
+            start.Environment["RENLELIX_ENDPOINT"] = Endpoint;
             using (var process = Process.Start(start))
             {
                 process.ErrorDataReceived += (sender, e) => { };

@@ -64,6 +64,14 @@ namespace Spelfiches.Tests
                 Assert.DoesNotContain("f002", (string)phone.Setting()["spelfiches_liked_ids"]);
                 Assert.Equal(5, (int)phone.Server.Entry("spelfiches", "f002")["likes"]);
                 Assert.Contains("label: You added no games / to your favorites.\n", screens[5]);
+
+                // Without network the like fails, and the heart keeps showing the stored favourites.
+                phone.Endpoint = Phone.Offline();
+                screens = Phone.Screens(phone.Run("tap SEARCH", "tap SEARCH", "select 3", "tap icon_heart_empty.png"));
+
+                Assert.Contains("analytics event usage like Tikkertje\n", screens[4]);
+                Assert.Contains("toolbar: icon_heart_empty.png\n", screens[4]);
+                Assert.DoesNotContain("f001", (string)phone.Setting()["spelfiches_liked_ids"]);
             }
         }
 

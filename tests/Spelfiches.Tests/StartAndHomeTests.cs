@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using Newtonsoft.Json.Linq;
@@ -18,9 +19,27 @@ namespace Spelfiches.Tests
                 Assert.True((bool)phone.Setting()["spelfiches_initialized"]);
 
                 phone.Send(HttpMethod.Post, "channels/spelfiches/entries", new JObject { { "naam", "Verstoppertje" } });
-                var later = Phone.Screens(phone.Run("tap SEARCH", "type verstop", "tap SEARCH"));
+                var later = Phone.Screens(phone.Run("tap SEARCH", "type verstop", "tap SEARCH", "select 0"));
                 Assert.StartsWith("analytics screen LoadingPage\nanalytics screen HomePage\nscreen: Games\n", later[0]);
                 Assert.Contains("row 0: Verstoppertje", later[3]);
+                // A game with no ages, terrains or type opens too.
+                Assert.Contains("screen: Game\ntoolbar: icon_heart_empty.png\nimage: icon_fiche.png\nlabel: VERSTOPPERTJE\n", later[4]);
+            }
+        }
+
+        [Fact]
+        public void AFirstStartWithoutNetworkSyncsAgainOnTheNextStart()
+        {
+            using (var phone = new Phone())
+            {
+                phone.Endpoint = Phone.Offline();
+                Assert.Contains("screen: Games\n", Phone.Screens(phone.Run())[0]);
+                Assert.False(File.Exists(Path.Combine(phone.DataFolder, "settings.json")) && (bool?)phone.Setting()["spelfiches_initialized"] == true);
+
+                phone.Endpoint = phone.Server.Endpoint;
+                phone.Run();
+                Assert.Equal("Kennismakingsbal", phone.Stored("f007", "naam"));
+                Assert.True((bool)phone.Setting()["spelfiches_initialized"]);
             }
         }
 

@@ -22,14 +22,14 @@ namespace Spelfiches.Android
 
 		/// <summary>
 		/// Items are copied from ItemsSource at construction and each must be a FicheViewModel, or
-		/// the cast throws.
+		/// the cast throws. A list whose ItemsSource is not bound yet starts empty.
 		/// </summary>
 		private IList<FicheViewModel> tableItems = new List<FicheViewModel>(); 
 		public NativeAndroidListViewAdapter (Activity context, ScrollableListView view)
 		{
 			this.context = context;
 			tableItems = new List<FicheViewModel>();
-			foreach (var item in view.ItemsSource) {
+			foreach (var item in view.ItemsSource ?? new object[0]) {
 				tableItems.Add ((FicheViewModel)item);
 			}
 		}

@@ -30,9 +30,11 @@ namespace Spelfiches.ViewModels
 			Naam = fiche.Naam;
 			Uitleg = fiche.Uitleg;
 			Materiaal = fiche.Materiaal;
-			Leeftijd = fiche.Leeftijd;
-			Terrein = fiche.Terrein;
-			Type = fiche.Type;
+			// A game without ages, terrains or a type keeps the empty defaults, which the list
+			// rows and the sheet read without a null check.
+			Leeftijd = fiche.Leeftijd ?? _leeftijd;
+			Terrein = fiche.Terrein ?? _terrein;
+			Type = fiche.Type ?? _type;
 			Likes = fiche.Likes;
 			Tekening = fiche.Tekening;
 			SpeelplaatsAnimatie = fiche.SpeelplaatsAnimatie;
@@ -266,8 +268,9 @@ namespace Spelfiches.ViewModels
 			int n = await q.CountAsync ();
 
 			// With zero or one sheet there is no other sheet to pick, and the redraw loop below
-			// could never end.
+			// could never end; the flag is cleared so later jumps still run.
 			if (n <= 1) {
+				isShowingRandomFiche = false;
 				return;
 			}
 
@@ -367,6 +370,9 @@ namespace Spelfiches.ViewModels
 				});
 
 			} catch (Exception) {
+				// The like did not go through (offline, for example), so the heart shows again
+				// what the stored favourites hold.
+				Liked = CrossSettings.Current.GetValueOrDefault (SETTING_LIKED_FICHES, string.Empty).Contains (fiche.objectId);
 			}
 		}
 	}

@@ -109,8 +109,8 @@ namespace Spelfiches.ViewModels
 			var all = new NKQuery<Fiche>().UseLocalDataStore();
 			var count = await all.CountAsync();
 
-			// With zero or one stored game nothing is shown.
-			if (count > 1)
+			// With no stored game nothing is shown.
+			if (count > 0)
 			{
 				var random = new Random();
 				// Next's upper bound is exclusive, so the index runs 0 to count-1; with 5 games

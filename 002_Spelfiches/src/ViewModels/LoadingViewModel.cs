@@ -22,20 +22,22 @@ namespace Spelfiches.ViewModels
 
 		    if (!initializationDone)
 		    {
-					Task.Run(() =>
+					Task.Run(async () =>
 					{
 							App.IsSynchronizing = true;
-							// The try only covers starting the sync, so the finally clears
-							// IsSynchronizing before the sync has finished.
+							// The try awaits the whole sync, so the finally clears
+							// IsSynchronizing once the sync has finished.
 							try
 							{
-										RenlelixKit.SynchronizeAsync().ContinueWith(t =>
+										await RenlelixKit.SynchronizeAsync().ContinueWith(t =>
 						             	{
-											// The flag is saved only after the done event, so a
-											// crash in a handler leaves the first-start path to
-											// run again.
+											// The flag is saved only after the done event, and
+											// only for a sync that did not fail, so a crash in a
+											// handler or a failed sync leaves the first-start
+											// path to run again.
 											OnSynchronizationDone(this, EventArgs.Empty);
-											CrossSettings.Current.AddOrUpdateValue(SETTING_INITIALIZATION_DONE, true);
+											if (t.Exception == null)
+												CrossSettings.Current.AddOrUpdateValue(SETTING_INITIALIZATION_DONE, true);
 						             	});
 							}
 							catch (Exception)

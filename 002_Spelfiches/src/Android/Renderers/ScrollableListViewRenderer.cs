@@ -125,14 +125,15 @@ namespace Spelfiches.Android.Renderers
 				Control.ItemClick -= clicked;
 			}
 
+			// Without a new element, as when the page is torn down, there is no header to show.
 			if(e.NewElement != null)
 			{
 				Control.Adapter = new NativeAndroidListViewAdapter(Forms.Context as Activity, e.NewElement);
 
 				Control.ItemClick += clicked;
-			}
 
-			UpdateHeader ();
+				UpdateHeader ();
+			}
 		}
 
 		void clicked(object sender, global::Android.Widget.AdapterView.ItemClickEventArgs e) {

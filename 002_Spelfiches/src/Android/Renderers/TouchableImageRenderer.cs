@@ -44,6 +44,8 @@ namespace Spelfiches.Android.Renderers
             // The cast throws if the element is not a TouchableImage.
             this.view = (TouchableImage) this.Element;
 
+            // The handler is taken off first, so a renderer given a new element keeps one.
+            this.Touch -= OnTouchEvent;
             if (this.view != null) {
                 this.Touch += OnTouchEvent;
             }
