@@ -335,8 +335,9 @@ internal class NKHttpConnection
                 {
                     // A DateTime is converted to UTC and written with a literal Z, e.g. local
                     // 10:00 at UTC+2 becomes "…T08:00:00Z". A DateTime of unspecified kind is
-                    // treated as local by ToUniversalTime.
-                    value = ((DateTime)value).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ");
+                    // treated as local by ToUniversalTime. The invariant culture keeps the colons
+                    // whatever the device's time separator.
+                    value = ((DateTime)value).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
                 }
                 else if (value is IEnumerable<string>)
                 {

@@ -169,7 +169,7 @@ namespace Renlelix
 
 		public async Task<bool> SynchronizeChannelAsync(String slug, bool refresh)
 		{
-			bool changed = true;
+			bool changed = false;
 			NKDbTransaction transaction = NKPersistence.SharedManager.GetTransaction();
 
 			try {
@@ -189,12 +189,14 @@ namespace Renlelix
 					}
 
 					var entries = (await query.FindAsync()).ToList();
+					changed = entries.Count > 0;
 
 					// The local wipe happens after the download has finished, so a failed fetch
 					// throws before anything local is deleted.
 					if (channel.last_sync != null && refresh) {
 						//wipe all, we need to do a fresh pull
 						await NKObject.DeleteAllObjectsLocallyAsync(slug);
+						changed = true;
 					}
 
 					IEnumerable<Task> saveTasks = entries.Select(entry => entry.SaveObjectLocallyAsync(transaction));
@@ -206,6 +208,7 @@ namespace Renlelix
 						var deletedObjects = (await GetDeletedEntriesAsync(channel)).ToList();
 						IEnumerable<Task> deleteTasks = deletedObjects.Select(deletable => deletable.DeleteObjectLocallyAsync(transaction));
 						await Task.WhenAll(deleteTasks);
+						changed |= deletedObjects.Count > 0;
 					}
 
 					// last_sync is stamped only after the commit. If any earlier step throws, the
