@@ -20,11 +20,7 @@ namespace Spelfiches.Tests
     {
         public Phone()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Server = new RenlelixServer.Server(Path.Combine(AppContext.BaseDirectory, "data.json"), port);
+            Server = new RenlelixServer.Server(Path.Combine(AppContext.BaseDirectory, "data.json"), FreePort());
             Server.Start();
             Endpoint = Server.Endpoint;
             DataFolder = Path.Combine(Path.GetTempPath(), "spelfiches-tests-" + Guid.NewGuid().ToString("N"));
@@ -42,11 +38,16 @@ namespace Spelfiches.Tests
         /// </summary>
         public static string Offline()
         {
+            return string.Format("http://127.0.0.1:{0}/", FreePort());
+        }
+
+        static int FreePort()
+        {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            return string.Format("http://127.0.0.1:{0}/", port);
+            return port;
         }
 
         public string DataFolder { get; private set; }
