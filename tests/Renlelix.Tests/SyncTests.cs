@@ -47,18 +47,7 @@ namespace Renlelix.Tests
             Assert.Contains("s01", NKFieldOption.GetAllOptionIds().Select(o => o.objectId));
 
             // A sync whose configuration download fails keeps the stored configuration.
-            using (var proxy = StartProxy(_kit.Server.Endpoint, path => path.EndsWith("/channels"), path => { }))
-            {
-                try
-                {
-                    KitFixture.UseEndpoint(proxy.Prefixes.Single());
-                    await RenlelixKit.SynchronizeAsync();
-                }
-                finally
-                {
-                    KitFixture.UseEndpoint(_kit.Server.Endpoint);
-                }
-            }
+            await ThroughProxy(path => path.EndsWith("/channels"), path => { }, () => RenlelixKit.SynchronizeAsync());
             Assert.Equal(2, NKChannel.GetAllChannels().Count());
             Assert.Equal(fields, NKField.GetAllFields().Count());
         }
@@ -165,18 +154,7 @@ namespace Renlelix.Tests
                     Task.Delay(1100).Wait();
                 }
             };
-            using (var proxy = StartProxy(_kit.Server.Endpoint, path => false, likeWhileAnswering))
-            {
-                try
-                {
-                    KitFixture.UseEndpoint(proxy.Prefixes.Single());
-                    await NKIntegration.SharedManager.SynchronizeChannelAsync("spelfiches");
-                }
-                finally
-                {
-                    KitFixture.UseEndpoint(_kit.Server.Endpoint);
-                }
-            }
+            await ThroughProxy(path => false, likeWhileAnswering, () => NKIntegration.SharedManager.SynchronizeChannelAsync("spelfiches"));
 
             await NKIntegration.SharedManager.SynchronizeChannelAsync("spelfiches");
             Assert.Equal(likes, (await new NKQuery<Game>().WhereEqualTo("objectId", "f006").FirstAsync()).Get<int>("likes"));
@@ -188,24 +166,33 @@ namespace Renlelix.Tests
             var before = NKChannel.FindBySlug("spelfiches").last_sync;
             int liked = (await new NKQuery<Game>().WhereEqualTo("objectId", "f005").FirstAsync()).Get<int>("likes");
             int likes = (int)_kit.Send(HttpMethod.Post, "functions/like", new JObject { { "id", "f005" } });
-            using (var proxy = StartProxy(_kit.Server.Endpoint, path => path.EndsWith("/deleted_entries"), path => { }))
-            {
-                try
-                {
-                    KitFixture.UseEndpoint(proxy.Prefixes.Single());
-                    await NKIntegration.SharedManager.SynchronizeChannelAsync("spelfiches");
-                }
-                finally
-                {
-                    KitFixture.UseEndpoint(_kit.Server.Endpoint);
-                }
-            }
+            await ThroughProxy(path => path.EndsWith("/deleted_entries"), path => { }, () => NKIntegration.SharedManager.SynchronizeChannelAsync("spelfiches"));
             Assert.Equal(liked, (await new NKQuery<Game>().WhereEqualTo("objectId", "f005").FirstAsync()).Get<int>("likes"));
             Assert.Equal(before, NKChannel.FindBySlug("spelfiches").last_sync);
 
             var sync = Task.Run(() => RenlelixKit.SynchronizeAsync());
             Assert.Same(sync, await Task.WhenAny(sync, Task.Delay(TimeSpan.FromSeconds(30))));
             Assert.Equal(likes, (await new NKQuery<Game>().WhereEqualTo("objectId", "f005").FirstAsync()).Get<int>("likes"));
+        }
+
+        /// <summary>
+        /// Runs sync with the kit pointed at a proxy in front of the fixture's server (see
+        /// StartProxy), then points the kit back at the server.
+        /// </summary>
+        async Task ThroughProxy(Func<string, bool> fails, Action<string> answered, Func<Task> sync)
+        {
+            using (var proxy = StartProxy(_kit.Server.Endpoint, fails, answered))
+            {
+                try
+                {
+                    KitFixture.UseEndpoint(proxy.Prefixes.Single());
+                    await sync();
+                }
+                finally
+                {
+                    KitFixture.UseEndpoint(_kit.Server.Endpoint);
+                }
+            }
         }
 
         /// <summary>
