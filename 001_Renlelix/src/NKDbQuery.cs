@@ -312,8 +312,8 @@ namespace Renlelix
             }
             if (_sorting != null && _sorting.Count > 0) {
                 // Sort keys are inserted without brackets, unlike selected fields and where keys.
-                string[] ss = _sorting.Select(s => (s.StartsWith("-") ? s.Substring(1) + " DESC" : s + " ASC")).ToArray();
-                query = String.Format("{0} ORDER BY {1}", query, String.Join(", ", ss));
+                string[] orderings = _sorting.Select(s => (s.StartsWith("-") ? s.Substring(1) + " DESC" : s + " ASC")).ToArray();
+                query = String.Format("{0} ORDER BY {1}", query, String.Join(", ", orderings));
             }
 
             // Paging rules: limit 10, skip 0 => "LIMIT 10"; limit 10, skip 20 => "LIMIT 10 OFFSET
@@ -349,25 +349,20 @@ namespace Renlelix
                         // outside the listed cases are dropped from the row.
                         switch (GetSchema()[key].NormalizedType()) {
                             case NKDbType.STRING:
-                                string s = r.GetString(i);
-                                values[key] = s;
+                                values[key] = r.GetString(i);
                                 break;
                             case NKDbType.INT:
-                                int ii = r.GetInt32(i);
-                                values[key] = ii;
+                                values[key] = r.GetInt32(i);
                                 break;
                             case NKDbType.FLOAT:
-                                float f = r.GetFloat(i);
-                                values[key] = f;
+                                values[key] = r.GetFloat(i);
                                 break;
                             case NKDbType.DATETIME:
                             case NKDbType.DATE:
-                                DateTime d = r.GetDateTime(i);
-                                values[key] = d;
+                                values[key] = r.GetDateTime(i);
                                 break;
                             case NKDbType.BOOL:
-                                bool b = r.GetBoolean(i);
-                                values[key] = b;
+                                values[key] = r.GetBoolean(i);
                                 break;
                         }
                     }

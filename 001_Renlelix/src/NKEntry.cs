@@ -85,12 +85,12 @@ namespace Renlelix
 					{
 						// Incoming dates may be DateTime or an ISO 8601 string; both end up stored
 						// as DateTime.
-						createdAt = (DateTime?)ConvertToDate(value);
+						createdAt = ConvertToDate(value);
 						_values[field] = createdAt;
 					}
 					else if (field.Equals("updatedAt"))
 					{
-						updatedAt = (DateTime?)ConvertToDate(value);
+						updatedAt = ConvertToDate(value);
 						_values[field] = updatedAt;
 					}
 					else

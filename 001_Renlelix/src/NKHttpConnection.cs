@@ -158,9 +158,9 @@ internal class NKHttpConnection
 
         // A new handler and HttpClient are created for every request, so headers added below never
         // carry over between calls.
-        var _handler = new NativeMessageHandler();
+        var handler = new NativeMessageHandler();
 
-        var client = new HttpClient(_handler);
+        var client = new HttpClient(handler);
         HttpRequestHeaders headers = client.DefaultRequestHeaders;
         client.Timeout = new TimeSpan(0, 0, 60);
 
@@ -234,9 +234,8 @@ internal class NKHttpConnection
         System.Net.HttpStatusCode status = response.StatusCode;
         // 401 and 422 map to specific error codes; every other status outside 200–299 becomes
         // InternalServerError with the numeric code in its message.
-        if ((int)status == 401)
+        if (status == System.Net.HttpStatusCode.Unauthorized)
         {
-            // Unauthorized
             string message = String.Format("Access denied. You are not authorized to {0} {1}", verb, url);
             NKLogger.Error("Renlelix", message);
             throw new NKException(NKException.ErrorCode.NotAuthorized, message, null);
@@ -262,13 +261,12 @@ internal class NKHttpConnection
     {
         // TypeNameHandling.None keeps .NET type names out of the payload, so the body holds only
         // the dictionary's data.
-        string ret = JsonConvert.SerializeObject(collection, Formatting.Indented,
+        return JsonConvert.SerializeObject(collection, Formatting.Indented,
             new JsonSerializerSettings
         {
             TypeNameHandling = TypeNameHandling.None,
             TypeNameAssemblyFormat = System.Runtime.Serialization.Formatters.FormatterAssemblyStyle.Simple
         });
-        return ret;
     }
 
     /// <summary>
@@ -343,7 +341,7 @@ internal class NKHttpConnection
                 {
                     // A string sequence is joined with commas, e.g. ["a","b"] becomes "a,b",
                     // before URL encoding.
-                    value = String.Join(",", ((IEnumerable<string>)value).Cast<string>().ToArray());
+                    value = String.Join(",", ((IEnumerable<string>)value).ToArray());
                 }
 
                 urlParams[key] = value.ToString();
@@ -352,16 +350,16 @@ internal class NKHttpConnection
         return urlParams.ToString();
     }
 
-    string ReplaceKey(string key, string s1, string s2)
+    string ReplaceKey(string key, string name, string replacement)
     {
-        string pattern = String.Format("^{0}\\.?", s1);
+        string pattern = String.Format("^{0}\\.?", name);
         Regex regex = new Regex(pattern);
         Match match = regex.Match(key);
         if (match.Success)
         {
             // ReplaceFirst swaps only the first occurrence, and the regex anchor ensures that
             // occurrence is the key's prefix.
-            return key.ReplaceFirst(s1, s2);
+            return key.ReplaceFirst(name, replacement);
         }
         return key;
     }
@@ -375,7 +373,7 @@ internal class NKHttpConnection
     {
         // DateParseHandling.None keeps ISO date strings as JToken strings, so the server's
         // timestamp text and offset reach callers unchanged instead of becoming DateTime values.
-        var reader = new JsonTextReader(new StringReader(content.ToString())) { DateParseHandling = DateParseHandling.None };
+        var reader = new JsonTextReader(new StringReader(content)) { DateParseHandling = DateParseHandling.None };
 
         return JToken.Load(reader);
     }

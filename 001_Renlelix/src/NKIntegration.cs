@@ -256,7 +256,7 @@ namespace Renlelix
 
 		#region Availability
 
-		public bool IsAvailabledForOfflineAccess(String channel)
+		public bool IsAvailableForOfflineAccess(String channel)
 		{
 			//Everything is synchronizable.
 			if (NKManager.SharedManager.cacheAllDataTypes)

@@ -166,8 +166,7 @@ namespace Renlelix
         public static NKObject Initialize(string className)
         {
             Func<NKObject> factory = GetFactory(className);
-            NKObject obj = factory();
-            return obj;
+            return factory();
         }
 
         /// <summary>
@@ -270,7 +269,7 @@ namespace Renlelix
             Tuple<Func<NKObject>, Type> factoryTuple;
             _factories.TryGetValue(className, out factoryTuple);
             // An unregistered name gets a plain NKObject built for that name.
-            if (factoryTuple == null) return new Func<NKObject>(() => new NKObject(className));
+            if (factoryTuple == null) return () => new NKObject(className);
             return factoryTuple.Item1;
         }
 
@@ -624,8 +623,7 @@ namespace Renlelix
         protected NKRelation<T> GetRelationProperty<T>([CallerMemberName] string propertyName = null) where T : NKObject
         {
             string key = GetFieldForPropertyName(GetType(), propertyName);
-            var relation = GetRelation<T>(key);
-            return relation;
+            return GetRelation<T>(key);
         }
 
         protected T GetProperty<T>([CallerMemberName] string propertyName = null)
@@ -856,7 +854,7 @@ namespace Renlelix
 
             // The server delete comes first. If the request throws, the await rethrows and the
             // local entry is left in place.
-            var response = await remote.DeleteAsync(endpoint, cancellationToken);
+            await remote.DeleteAsync(endpoint, cancellationToken);
 
             await DeleteObjectLocallyAsync();
         }
@@ -1215,7 +1213,7 @@ namespace Renlelix
         IEnumerator<KeyValuePair<string, object>> IEnumerable<KeyValuePair<string, object>>.GetEnumerator()
         {
             // Enumerates current values, not pending changes.
-            return (IEnumerator<KeyValuePair<string, object>>) _values.GetEnumerator();
+            return _values.GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
@@ -1243,7 +1241,7 @@ namespace Renlelix
                 string guessedRelatedChannelName = channel.GetReferenceClassName(key);
                 relation = new NKRelation<T>(guessedRelatedChannelName, this, key);
             }
-            return (NKRelation<T>)relation;
+            return relation;
         }
 
         #endregion
@@ -1493,11 +1491,11 @@ namespace Renlelix
                         }
                         break;
                     case "belongs_to_many":
-                        string values2 = entry.Get<string>(field.name);
-                        if (!string.IsNullOrEmpty(values2)) 
+                        string relatedIds = entry.Get<string>(field.name);
+                        if (!string.IsNullOrEmpty(relatedIds)) 
                         {
                             string refClassName = channel.GetReferenceClassName(field.name);
-                            string[] array = values2.Split(',');
+                            string[] array = relatedIds.Split(',');
                             var nkObjects = new List<NKObject>();
                             foreach (var item in array) 
                             {

@@ -28,7 +28,7 @@ namespace Renlelix
         public NKQuery(string className)
         {
             _className = className;
-            _useLocalDataStore = NKIntegration.SharedManager.IsAvailabledForOfflineAccess(className);
+            _useLocalDataStore = NKIntegration.SharedManager.IsAvailableForOfflineAccess(className);
         }
 
         public NKQuery<T> WhereEqualTo(string key, object value)
