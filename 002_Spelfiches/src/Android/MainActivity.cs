@@ -18,7 +18,7 @@ namespace Spelfiches.Android
     [Activity(Label = "Games App", ConfigurationChanges =global::Android.Content.PM.ConfigChanges.Orientation | global::Android.Content.PM.ConfigChanges.ScreenSize, Icon = "@drawable/actionbar_icon", Theme = "@style/Theme.Spelfiches", ScreenOrientation = ScreenOrientation.Portrait)]
     public class MainActivity : FormsAppCompatActivity, ShakeDetector.IListener
     {
-        SpelFiches.Android.Services.ShakeDetector sd;
+        ShakeDetector shakeDetector;
         public static MainActivity SharedInstance;
         DateTime? lastShake;
 
@@ -33,7 +33,7 @@ namespace Spelfiches.Android
             SharedInstance = this;
             base.OnCreate(bundle);
 
-            RegisterVerionNumber();
+            RegisterVersionNumber();
             RegisterScreenSize();
 
             // Forms must be initialised before the App is constructed, and App.Version and
@@ -42,7 +42,7 @@ namespace Spelfiches.Android
             LoadApplication(new App());
 
             sensorManager = (global::Android.Hardware.SensorManager)GetSystemService(global::Android.Content.Context.SensorService);
-            sd = new ShakeDetector(this);
+            shakeDetector = new ShakeDetector(this);
         }
 
         public void HearShake()
@@ -64,23 +64,23 @@ namespace Spelfiches.Android
 
             // Listening only between resume and pause keeps the sensor idle while the screen is
             // hidden.
-            sd.Start(sensorManager);
+            shakeDetector.Start(sensorManager);
         }
 
         protected override void OnPause()
         {
             Tracking.StopUsage(this);
 
-            sd.Stop();
+            shakeDetector.Stop();
 
             base.OnPause();
         }
 
-        void RegisterVerionNumber()
+        void RegisterVersionNumber()
         {
             var context = this.ApplicationContext;
 
-            var versionNumber = context.PackageManager.GetPackageInfo(context.PackageName, 0).VersionName.ToString() + "." +
+            var versionNumber = context.PackageManager.GetPackageInfo(context.PackageName, 0).VersionName + "." +
                 context.PackageManager.GetPackageInfo(context.PackageName, 0).VersionCode.ToString();
 
             App.Version = versionNumber;

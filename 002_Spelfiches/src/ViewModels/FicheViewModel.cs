@@ -334,12 +334,12 @@ namespace Spelfiches.ViewModels
 					likedFichesListIds.Remove (fiche.objectId);
 					action = "unlike";
 
-                    Player.PlayAsync ("Birdy_Error1.wav");
+                    Player.PlayAsync (Sounds.Error);
 				} else {
 					likedFichesListIds.Add (fiche.objectId);
 					action = "like";
 
-                    Player.PlayAsync ("Birdy_Done2.wav");
+                    Player.PlayAsync (Sounds.Done);
 				}
 
                 SharedManager.TrackEvent ("usage", action, Naam);

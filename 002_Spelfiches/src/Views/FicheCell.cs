@@ -66,8 +66,7 @@ namespace Spelfiches.Views
 			
 			// A null name makes the ToUpper call throw, so every bound item must have a name.
 			titleLabel.SetBinding(Label.TextProperty, new Binding("Naam", converter: new GenericValueConverter(value => {
-                var text = (value as string).ToUpper();
-                return text;
+                return (value as string).ToUpper();
 			})));
 				
 			// Width leaves 20 of padding on each side of the screen.
@@ -150,7 +149,7 @@ namespace Spelfiches.Views
 			var type = (BindingContext as FicheViewModel).Type;
 			
 			// Add type
-			var type1 = Icons.GetTypeIcon(type);
+			var typeIcon = Icons.GetTypeIcon(type);
 			
 			// The stack is cleared before refilling because recycled cells already hold the
 			// previous game's icons.
@@ -159,12 +158,12 @@ namespace Spelfiches.Views
 			// Add leeftijd
 			foreach (var l in leeftijd)
 			{
-				var url2 = Icons.GetLeeftijdIcon(l);
+				var leeftijdIcon = Icons.GetLeeftijdIcon(l);
 				// Values with no matching icon are skipped rather than shown as empty images.
-				if (!String.IsNullOrEmpty(url2))
+				if (!String.IsNullOrEmpty(leeftijdIcon))
 				{
-					var image2 = new Image() { Source = url2 };
-					iconStack.Children.Add(image2);
+					var leeftijdImage = new Image() { Source = leeftijdIcon };
+					iconStack.Children.Add(leeftijdImage);
 				}
 			}
 			
@@ -178,28 +177,28 @@ namespace Spelfiches.Views
 			// Add terrein
 			foreach (var t in terrein)
 			{
-				var url3 = Icons.GetTerreinIcon(t);
-				if (!String.IsNullOrEmpty(url3))
+				var terreinIcon = Icons.GetTerreinIcon(t);
+				if (!String.IsNullOrEmpty(terreinIcon))
 				{
-					var image3 = new Image() { Source = url3 };
-					iconStack.Children.Add(image3);
+					var terreinImage = new Image() { Source = terreinIcon };
+					iconStack.Children.Add(terreinImage);
 				}
 			}
 			
 			// Add separator
 			if (leeftijd.Count() > 0 || terrein.Count() > 0)
 			{
-				if (!String.IsNullOrEmpty(type1))
+				if (!String.IsNullOrEmpty(typeIcon))
 				{
 					var image = new Image() { Source = "separator.png" };
 					iconStack.Children.Add(image);
 				}
 			}
 			
-			if (!String.IsNullOrEmpty(type1))
+			if (!String.IsNullOrEmpty(typeIcon))
 			{
-				var image1 = new Image() { Source = type1 };
-				iconStack.Children.Add(image1);
+				var typeImage = new Image() { Source = typeIcon };
+				iconStack.Children.Add(typeImage);
 			}
 		}
 	}

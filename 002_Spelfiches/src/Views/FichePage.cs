@@ -99,12 +99,12 @@ namespace Spelfiches.Views
 			// Paging is only wired up when a list was given; a fiche not found in the list leaves
 			// both page flags at their defaults.
 			if (fiches != null) {
-				var previousFicheIndex = fiches.Fiches.IndexOf(fiche);
-				if (previousFicheIndex != -1) {
+				var ficheIndex = fiches.Fiches.IndexOf(fiche);
+				if (ficheIndex != -1) {
 					// For a list of 3 shown at index 0: HasPreviousPage is false and HasNextPage
 					// is true (0 < 2).
-					scrollView.HasPreviousPage = previousFicheIndex > 0;
-					scrollView.HasNextPage = previousFicheIndex < (fiches.Fiches.Count - 1);
+					scrollView.HasPreviousPage = ficheIndex > 0;
+					scrollView.HasNextPage = ficheIndex < (fiches.Fiches.Count - 1);
 				}
 
 				scrollView.OnPulledAtBottom += DidPullAtBottom;

@@ -32,7 +32,7 @@ namespace Spelfiches.Views
 		{
 			if (Navigation.NavigationStack.Count > 1)
 			{
-				Spelfiches.Helpers.Sounds.Player.PlayAsync(Spelfiches.Helpers.Sounds.RandomClick());
+				Sounds.Player.PlayAsync(Sounds.RandomClick());
 				Navigation.PopAsync();
 			}
 			return true;

@@ -187,7 +187,7 @@ namespace Spelfiches.Views
 				Spacing = 20
 			};
 			
-			var search_icon = new Image() { Source = "icon_results.png", VerticalOptions = LayoutOptions.Center };
+			var resultsIcon = new Image() { Source = "icon_results.png", VerticalOptions = LayoutOptions.Center };
 
 			var label = new FontLabel() {
 				FontFamily = "OpenSans-Semibold",
@@ -211,24 +211,24 @@ namespace Spelfiches.Views
 							number = String.Format("{0} games", count);
 
 						var formattedString = new FormattedString();
-                        var part1 = string.Empty;
-                        var part3 = string.Empty;
+                        var textBefore = string.Empty;
+                        var textAfter = string.Empty;
                         // Favorites and search results share one header; only the text around the
                         // count differs.
                         if (favorites)
                         {
-                            part1 = "You added ";
-                            part3 = "\nto your favorites.";
+                            textBefore = "You added ";
+                            textAfter = "\nto your favorites.";
                         }
                         else
                         {
-                            part1 = "We found ";
-							part3 = " matching your search criteria.";
+                            textBefore = "We found ";
+							textAfter = " matching your search criteria.";
                         }
 
-						formattedString.Spans.Add(new Span { Text = part1, FontFamily = "OpenSans-Semibold", FontSize = 15, ForegroundColor = Color.White});
+						formattedString.Spans.Add(new Span { Text = textBefore, FontFamily = "OpenSans-Semibold", FontSize = 15, ForegroundColor = Color.White});
 						formattedString.Spans.Add(new Span { Text = number, FontFamily = "OpenSans-ExtraBold", FontSize = 15, ForegroundColor = Color.White});
-						formattedString.Spans.Add(new Span { Text = part3, FontFamily = "OpenSans-Semibold", FontSize = 15, ForegroundColor = Color.White});
+						formattedString.Spans.Add(new Span { Text = textAfter, FontFamily = "OpenSans-Semibold", FontSize = 15, ForegroundColor = Color.White});
 
 						return formattedString;
 					}),
@@ -236,7 +236,7 @@ namespace Spelfiches.Views
 				)
             );
 			
-			stack.Children.Add(search_icon);
+			stack.Children.Add(resultsIcon);
 			stack.Children.Add(label);
 			
 			return stack;

@@ -53,11 +53,11 @@ namespace Spelfiches.Android.Services
 				{
 					// Each call gets its own player, which is disposed when its playback
 					// completes.
-					MediaPlayer mp = MediaPlayer.Create(global::Android.App.Application.Context, resId);
-					mp.Start();
+					MediaPlayer player = MediaPlayer.Create(global::Android.App.Application.Context, resId);
+					player.Start();
 
-					mp.Completion += (object sender, EventArgs e) => {
-						mp.Dispose();
+					player.Completion += (object sender, EventArgs e) => {
+						player.Dispose();
 					};
 				}
 			});
