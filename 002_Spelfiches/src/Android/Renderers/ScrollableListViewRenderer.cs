@@ -65,10 +65,10 @@ namespace Spelfiches.Android.Renderers
 
 				// The container reports exactly the size the Forms layout gave the element, in
 				// pixels.
-				int makeMeasureSpec1 = MeasureSpecFactory.MakeMeasureSpec ((int)context.ToPixels (view.Width), MeasureSpecMode.Exactly);
-				int makeMeasureSpec2 = MeasureSpecFactory.MakeMeasureSpec ((int)context.ToPixels (view.Height), MeasureSpecMode.Exactly);
+				int widthSpec = MeasureSpecFactory.MakeMeasureSpec ((int)context.ToPixels (view.Width), MeasureSpecMode.Exactly);
+				int heightSpec = MeasureSpecFactory.MakeMeasureSpec ((int)context.ToPixels (view.Height), MeasureSpecMode.Exactly);
 				child.ViewGroup.Measure (widthMeasureSpec, heightMeasureSpec);
-				SetMeasuredDimension (makeMeasureSpec1, makeMeasureSpec2);
+				SetMeasuredDimension (widthSpec, heightSpec);
 			}
 
 			protected override void OnLayout (bool changed, int l, int t,
@@ -109,15 +109,15 @@ namespace Spelfiches.Android.Renderers
 			// The native list and header are created only once and reused across element changes.
 			// Dividers are removed.
 			if (Control == null) {
-				var _tableView = new AndroidListView (Forms.Context);
-				_tableView.Divider = null;
-				_tableView.DividerHeight = 0;
+				var tableView = new AndroidListView (Forms.Context);
+				tableView.Divider = null;
+				tableView.DividerHeight = 0;
 
-				SetNativeControl (_tableView);
+				SetNativeControl (tableView);
 
 				headerView = new Container (Forms.Context);
 				// The header is registered as not selectable.
-				_tableView.AddHeaderView (headerView, null, false); 
+				tableView.AddHeaderView (headerView, null, false); 
 			} 
 
 			// Unsubscribing from the old element keeps one click handler per list.

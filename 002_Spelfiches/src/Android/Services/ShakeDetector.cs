@@ -101,11 +101,11 @@ namespace SpelFiches.Android.Services
 			float ay = @event.Values [1];
 			float az = @event.Values [2];
 
-			// Comparing squared magnitudes avoids a square root. 169 is 13 squared, matching
-			// ACCELERATION_THRESHOLD, so gravity alone (about 9.8) never counts as accelerating.
+			// Comparing squared magnitudes avoids a square root. Gravity alone (about 9.8) never
+			// counts as accelerating.
 			double magnitudeSquared = (ax * ax + ay * ay + az * az);
 
-			return magnitudeSquared > 169; // 13^2
+			return magnitudeSquared > ACCELERATION_THRESHOLD * ACCELERATION_THRESHOLD;
 		}
 
 		public virtual void OnAccuracyChanged (global::Android.Hardware.Sensor sensor, SensorStatus status)
