@@ -15,7 +15,7 @@ namespace Renlelix
     public class NKQuery<T> where T : NKObject
     {
         readonly string _className;
-        readonly Dictionary<string, object> _conditions = new Dictionary<string, object>();
+        Dictionary<string, object> _conditions = new Dictionary<string, object>();
         bool _useLocalDataStore;
         int _perPage;
         int _skip;
@@ -129,7 +129,10 @@ namespace Renlelix
             {
                 return await LocalQuery().CountAsync();
             }
-            return (await FindAsync()).Count();
+            // Like the local count, the server count takes in every matching entry, whatever the
+            // Skip and Limit.
+            var all = new NKQuery<T>(_className) { _conditions = _conditions, _useLocalDataStore = false, _perPage = _perPage };
+            return (await all.FindAsync()).Count();
         }
 
         NKDbQuery<NKEntry> LocalQuery()

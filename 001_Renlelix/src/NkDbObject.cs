@@ -171,11 +171,11 @@ namespace Renlelix
 				var sql = GetSqlForDeleting();
 				if (transaction != null)
 				{
-					NKManager.SharedManager.database.ExecuteNonQueryWithTransaction(sql, transaction, Get(primaryKey));
+					NKManager.SharedManager.database.ExecuteNonQueryWithTransaction(sql, transaction, StoredValue(primaryKey));
 				}
 				else
 				{
-					NKManager.SharedManager.database.ExecuteNonQuery(sql, Get(primaryKey));
+					NKManager.SharedManager.database.ExecuteNonQuery(sql, StoredValue(primaryKey));
 				}
 				
 				// After deletion the record counts as unsaved, but with no pending changes; Save
@@ -230,11 +230,11 @@ namespace Renlelix
 				var sql = GetSqlForDeleting();
 				if (transaction != null)
 				{
-					await NKManager.SharedManager.database.ExecuteNonQueryWithTransactionAsync(sql, transaction, Get(primaryKey));
+					await NKManager.SharedManager.database.ExecuteNonQueryWithTransactionAsync(sql, transaction, StoredValue(primaryKey));
 				}
 				else
 				{
-					await NKManager.SharedManager.database.ExecuteNonQueryAsync(sql, Get(primaryKey));
+					await NKManager.SharedManager.database.ExecuteNonQueryAsync(sql, StoredValue(primaryKey));
 				}
 				
 				ResetChanges();
@@ -291,12 +291,20 @@ namespace Renlelix
 			if (_persisted)
 			{
 				var primaryKey = PrimaryKey();
-				// Appended last to fill the trailing "WHERE [key] = ?" of the UPDATE. A changed key
-				// matches the row by the value it had when the record was loaded or last saved.
-				parameters.Add(_oldValues != null && _oldValues.ContainsKey(primaryKey) ? _oldValues[primaryKey] : Get(primaryKey));
+				// Appended last to fill the trailing "WHERE [key] = ?" of the UPDATE.
+				parameters.Add(StoredValue(primaryKey));
 			}
 			
 			return parameters;
+		}
+
+		/// <summary>
+		/// The value the field has in the stored row: a changed field gives the value it had when
+		/// the record was loaded or last saved, so a changed key still matches its row.
+		/// </summary>
+		object StoredValue(string field)
+		{
+			return _oldValues != null && _oldValues.ContainsKey(field) ? _oldValues[field] : Get(field);
 		}
 
 		protected void AddChange(string field, object value)

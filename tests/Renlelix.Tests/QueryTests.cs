@@ -71,6 +71,7 @@ namespace Renlelix.Tests
             Assert.True(games.Count >= 7);
             Assert.Equal(games.Count, games.Select(g => g.objectId).Distinct().Count());
             Assert.Contains(games, g => g.objectId == "f007");
+            Assert.Equal(games.Count, await new NKQuery<Game>().UseCloudDataStore().PerPage(2).Skip(1).Limit(1).CountAsync());
         }
     }
 }

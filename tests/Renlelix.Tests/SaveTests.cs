@@ -91,7 +91,9 @@ namespace Renlelix.Tests
             entry.Save();
             Assert.Null(NKEntry.Find("spelfiches", "local00000000000000000001"));
             Assert.Equal("Alleen lokaal", NKEntry.Find("spelfiches", "local00000000000000000002").Get("naam"));
+            entry.Set("objectId", "local00000000000000000003");
             entry.Destroy();
+            Assert.Null(NKEntry.Find("spelfiches", "local00000000000000000002"));
 
             string id = (string)_kit.Send(HttpMethod.Post, "channels/spelfiches/entries", new JObject { { "naam", "Alleen op de server" } })["id"];
             var remote = NKObject.InitializeWithObjectId<Game>(id);
