@@ -166,9 +166,9 @@ namespace Spelfiches.ViewModels
             string[] ficheIds = keys.Split(',');
 
             // This compares the number of split parts minus one with the number of shown fiches.
-            // For example, "a,b," splits into three parts, giving 2. When the counts match, the
-            // list counts as current and no query runs.
-            if (ficheIds.Length - 1 == Fiches.Count)
+            // For example, "a,b," splits into three parts, giving 2. When the counts match and
+            // every shown fiche is still liked, the list counts as current and no query runs.
+            if (ficheIds.Length - 1 == Fiches.Count && Fiches.All(f => f.Liked))
             {
                 return;
             }
