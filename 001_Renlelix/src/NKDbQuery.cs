@@ -300,8 +300,7 @@ namespace Renlelix
 
         private string GetQuery(string[] fields)
         {
-            string f = String.Join(", ", fields.Select(s => "[" + s + "]").ToArray());
-            return GetQuery(f);
+            return GetQuery(String.Join(", ", fields.Select(s => "[" + s + "]").ToArray()));
         }
 
         private string GetQuery(string fields)

@@ -161,7 +161,7 @@ namespace Renlelix
         /// <summary>
         /// Creates an instance of a NKObject subclass using its no-argument constructor.
         /// </summary>
-        /// <param name="className">The class of the pobject to instantiate.</param>
+        /// <param name="className">The class of the object to instantiate.</param>
         /// <returns></returns>
         public static NKObject Initialize(string className)
         {
@@ -172,8 +172,8 @@ namespace Renlelix
         /// <summary>
         /// Creates an instance of a NKObject subclass using its no-argument constructor and the specified objectId.
         /// </summary>
-        /// <param name="className">The class of the pobject to instantiate.</param>
-        /// <param name="objectId">The objectId to initialize the pobject with.</param>
+        /// <param name="className">The class of the object to instantiate.</param>
+        /// <param name="objectId">The objectId to initialize the object with.</param>
         /// <returns></returns>
         public static NKObject InitializeWithObjectId(string className, string objectId)
         {
@@ -204,7 +204,7 @@ namespace Renlelix
         /// Creates an instance of a NKObject subclass using its no-argument constructor.
         /// </summary>
         /// <typeparam name="T">The type to instantiate.</typeparam>
-        /// <returns>A new pobject.</returns>
+        /// <returns>A new object.</returns>
         public static T Initialize<T>() where T : NKObject
         {
             string className = GetClassName(typeof(T));
@@ -215,7 +215,7 @@ namespace Renlelix
         /// Creates an instance of a NKObject subclass using its no-argument constructor and the specified objectId.
         /// </summary>
         /// <typeparam name="T">The type to instantiate.</typeparam>
-        /// <param name="objectId">The objectId to initialize the pobject with.</param>
+        /// <param name="objectId">The objectId to initialize the object with.</param>
         /// <returns></returns>
         public static T InitializeWithObjectId<T>(string objectId) where T : NKObject
         {
@@ -604,7 +604,7 @@ namespace Renlelix
             var attribute = propertyInfo.GetCustomAttribute<NKFieldNameAttribute>();
             if (attribute == null)
             {
-                throw new ArgumentException(propertyName + " does not have a ParseFieldName attribute specified.");
+                throw new ArgumentException(propertyName + " does not have an NKFieldName attribute specified.");
             }
 
             // Both a missing property and a missing NKFieldName attribute throw, and neither
@@ -763,7 +763,7 @@ namespace Renlelix
         #region SaveAsync
 
         /// <summary>
-        /// Saves this pobject to the server.
+        /// Saves this object to the server.
         /// </summary>
         public async Task SaveAsync(IProgress<NKUploadProgressEventArgs> progress = null)
         {
@@ -771,7 +771,7 @@ namespace Renlelix
         }
 
         /// <summary>
-        /// Saves this pobject to the server at some arbitrary time in the future.
+        /// Saves this object to the server at some arbitrary time in the future.
         /// </summary>
         /// <returns>The task that was enqueued.</returns>
         public async Task SaveAsync(CancellationToken cancellationToken, IProgress<NKUploadProgressEventArgs> progress = null)
@@ -836,7 +836,7 @@ namespace Renlelix
         #region Delete
 
         /// <summary>
-        /// Deletes this pobject on the server.
+        /// Deletes this object on the server.
         /// </summary>
         public async Task DeleteAsync()
         {
@@ -844,7 +844,7 @@ namespace Renlelix
         }
 
         /// <summary>
-        /// Deletes this pobject on the server at some arbitrary time in the future.
+        /// Deletes this object on the server at some arbitrary time in the future.
         /// </summary>
         /// <returns>The task that was enqueued.</returns>
         public async Task DeleteAsync(CancellationToken cancellationToken)
@@ -1474,7 +1474,7 @@ namespace Renlelix
                         if (!string.IsNullOrEmpty(valueOptions)) {
                             // Reverses the comma join from PrepareEntryForSaving, so "3,8" becomes
                             // the ids "3" and "8".
-                            string[] valueOptionsArray = valueOptions.Split(',').ToArray();
+                            string[] valueOptionsArray = valueOptions.Split(',');
                             convertedObject = new NKSelect(valueOptionsArray, _className, field.name);
                         }
                         break;

@@ -193,7 +193,7 @@ namespace Renlelix {
 					}));
 			}
 			// Returns null when no field has this name.
-			return fields.ToList().Find(element => element.name == name);
+			return fields.Find(element => element.name == name);
 		}
 
 		public bool IsValidFieldName(string field) {
