@@ -18,7 +18,7 @@ namespace Spelfiches
             _converter = converter;
         }
 
-        #region IValueConverter impelmentation
+        #region IValueConverter implementation
 
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {

@@ -115,10 +115,10 @@ namespace Spelfiches.ViewModels
 
         public async Task ExecuteShowRandomFicheCommand(INavigation navigation)
         {
-            int fichesLength;
+            int fichesLength = Fiches.Count;
             // With one or zero fiches there is no other sheet to pick. With exactly one, the retry
             // loop below could never end, so this returns early.
-            if ((fichesLength = Fiches.Count) <= 1)
+            if (fichesLength <= 1)
                 return;
 
             // Last() throws if the navigation stack is empty. The top page is only replaced when

@@ -277,17 +277,17 @@ namespace Spelfiches.ViewModels
 			Random rand = new Random();
 			// The upper bound of Next is exclusive, so the offset is 0..n-1. For example, n = 40
 			// gives offsets 0 to 39.
-			int rFiche = rand.Next (0, n);
+			int randomIndex = rand.Next (0, n);
 
-			Fiche randomFiche = await RandomFiche (rFiche);
+			Fiche randomFiche = await RandomFiche (randomIndex);
 
 			// Redraw until the pick differs from the sheet on screen. Because n > 1, another sheet
 			// exists.
 			while(randomFiche.objectId == this.fiche.objectId) 
 			{
-				rFiche = rand.Next (0, n);
+				randomIndex = rand.Next (0, n);
 
-				randomFiche = await RandomFiche (rFiche);
+				randomFiche = await RandomFiche (randomIndex);
 			}
 
 			// Capture the current page before the push, so that it is this page that gets removed

@@ -31,7 +31,7 @@ namespace Spelfiches.ViewModels
 						       {
 							       await ExecuteShowInfoPageCommand((INavigation)navigation);
 						       }
-						       catch (Exception ex)
+						       catch (Exception)
 						       {
 									
 						       }
@@ -64,7 +64,7 @@ namespace Spelfiches.ViewModels
 						       {
 							       await ExecuteShowSearchPageCommand((INavigation)navigation);
 						       }
-						       catch (Exception ex)
+						       catch (Exception)
 						       {
 
 						       }
@@ -93,7 +93,7 @@ namespace Spelfiches.ViewModels
 						       {
 							       await ExecuteShowRandomFicheCommand((INavigation)navigation);
 						       }
-						       catch (Exception ex)
+						       catch (Exception)
 						       {
 
 						       }

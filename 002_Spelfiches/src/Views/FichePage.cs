@@ -158,7 +158,6 @@ namespace Spelfiches.Views
 							relativeLayout.Children.Remove (activeView);
 							relativeLayout.ForceLayout ();
 
-							activeView = null;
 							activeView = newView;
 							// Changing BindingContext here updates the toolbar heart and the
 							// ViewModel used by the shake handler and by the next pull to the
@@ -182,9 +181,9 @@ namespace Spelfiches.Views
 				var index = fiches.Fiches.IndexOf (activeFiche);
 				// Reached only when HasPreviousPage was set, so index is at least 1 here; a fiche
 				// missing from the list would give index -1 and throw.
-				FicheViewModel nextFiche = fiches.Fiches [index - 1];
+				FicheViewModel previousFiche = fiches.Fiches [index - 1];
 
-				var newView = CreateScrollViewForFiche (nextFiche);
+				var newView = CreateScrollViewForFiche (previousFiche);
 				newView.Opacity = 0;
 
 				relativeLayout.Children.Add (newView,
@@ -210,9 +209,8 @@ namespace Spelfiches.Views
 							relativeLayout.Children.Remove (activeView);
 							relativeLayout.ForceLayout ();
 
-							activeView = null;
 							activeView = newView;
-							BindingContext = nextFiche;
+							BindingContext = previousFiche;
 
 							isAnimating = false;
 						});
