@@ -81,7 +81,7 @@ namespace Spelfiches.Android
             var context = this.ApplicationContext;
 
             var versionNumber = context.PackageManager.GetPackageInfo(context.PackageName, 0).VersionName + "." +
-                context.PackageManager.GetPackageInfo(context.PackageName, 0).VersionCode.ToString();
+                context.PackageManager.GetPackageInfo(context.PackageName, 0).VersionCode;
 
             App.Version = versionNumber;
         }

@@ -65,36 +65,35 @@ namespace Spelfiches.Android
 			view.FindViewById<TextView> (Resource.Id.Text2).Text = item.UitlegNoFormatting;
 			view.FindViewById<TextView> (Resource.Id.Likes).Text = item.Likes.ToString();
             // Age groups are matched as exact entries, and each matching group shows its own icon.
-            view.FindViewById<ImageView>(Resource.Id.ImageLvlPreSchool).Visibility = SetViewState(item.Leeftijd.Contains("3-5 infants"));
-            view.FindViewById<ImageView>(Resource.Id.ImageLvlPrimarySchool).Visibility = SetViewState(item.Leeftijd.Contains("6-11 primary school"));
-			view.FindViewById<ImageView>(Resource.Id.ImageLvlHighSchool).Visibility = SetViewState(item.Leeftijd.Contains("12-15 teenagers"));
+            view.FindViewById<ImageView>(Resource.Id.ImageLvlPreSchool).Visibility = ViewStateFor(item.Leeftijd.Contains("3-5 infants"));
+            view.FindViewById<ImageView>(Resource.Id.ImageLvlPrimarySchool).Visibility = ViewStateFor(item.Leeftijd.Contains("6-11 primary school"));
+			view.FindViewById<ImageView>(Resource.Id.ImageLvlHighSchool).Visibility = ViewStateFor(item.Leeftijd.Contains("12-15 teenagers"));
 			// This icon shows only when the game has both age groups and playing grounds.
-			view.FindViewById<ImageView>(Resource.Id.ImageGround).Visibility = SetViewState(item.Leeftijd.Count() > 0 && item.Terrein.Count() > 0);
-            view.FindViewById<ImageView>(Resource.Id.ImageGroundInside).Visibility = SetViewState(item.Terrein.Contains("inside"));
-            view.FindViewById<ImageView>(Resource.Id.ImageGroundSportshall).Visibility = SetViewState(item.Terrein.Contains("sports hall"));
-            view.FindViewById<ImageView>(Resource.Id.ImageGroundPaved).Visibility = SetViewState(item.Terrein.Contains("paved area"));
-            view.FindViewById<ImageView>(Resource.Id.ImageGroundLawn).Visibility = SetViewState(item.Terrein.Contains("lawn"));
-            view.FindViewById<ImageView>(Resource.Id.ImageGroundFors).Visibility = SetViewState(item.Terrein.Contains("forest"));
-            view.FindViewById<ImageView>(Resource.Id.ImageGroundSandpit).Visibility = SetViewState(item.Terrein.Contains("sandpit"));
+			view.FindViewById<ImageView>(Resource.Id.ImageGround).Visibility = ViewStateFor(item.Leeftijd.Count() > 0 && item.Terrein.Count() > 0);
+            view.FindViewById<ImageView>(Resource.Id.ImageGroundInside).Visibility = ViewStateFor(item.Terrein.Contains("inside"));
+            view.FindViewById<ImageView>(Resource.Id.ImageGroundSportshall).Visibility = ViewStateFor(item.Terrein.Contains("sports hall"));
+            view.FindViewById<ImageView>(Resource.Id.ImageGroundPaved).Visibility = ViewStateFor(item.Terrein.Contains("paved area"));
+            view.FindViewById<ImageView>(Resource.Id.ImageGroundLawn).Visibility = ViewStateFor(item.Terrein.Contains("lawn"));
+            view.FindViewById<ImageView>(Resource.Id.ImageGroundFors).Visibility = ViewStateFor(item.Terrein.Contains("forest"));
+            view.FindViewById<ImageView>(Resource.Id.ImageGroundSandpit).Visibility = ViewStateFor(item.Terrein.Contains("sandpit"));
             // This icon shows only when the game has playing grounds and a non-empty Type.
-            view.FindViewById<ImageView>(Resource.Id.ImageType).Visibility = SetViewState(item.Terrein.Count() > 0 && !string.IsNullOrEmpty(item.Type));
+            view.FindViewById<ImageView>(Resource.Id.ImageType).Visibility = ViewStateFor(item.Terrein.Count() > 0 && !string.IsNullOrEmpty(item.Type));
 			// Type is matched by substring, so several setup icons can show at once.
-			view.FindViewById<ImageView>(Resource.Id.ImageGroupSetupRunning).Visibility = SetViewState(item.Type.Contains("animating"));
-			view.FindViewById<ImageView>(Resource.Id.ImageGroupSetupQuiet).Visibility = SetViewState(item.Type.Contains("quiet"));
-			view.FindViewById<ImageView>(Resource.Id.ImageGroupSetupTask).Visibility = SetViewState(item.Type.Contains("task"));
-			view.FindViewById<ImageView>(Resource.Id.ImageGroupSetupIntro).Visibility = SetViewState(item.Type.Contains("introduction"));
+			view.FindViewById<ImageView>(Resource.Id.ImageGroupSetupRunning).Visibility = ViewStateFor(item.Type.Contains("animating"));
+			view.FindViewById<ImageView>(Resource.Id.ImageGroupSetupQuiet).Visibility = ViewStateFor(item.Type.Contains("quiet"));
+			view.FindViewById<ImageView>(Resource.Id.ImageGroupSetupTask).Visibility = ViewStateFor(item.Type.Contains("task"));
+			view.FindViewById<ImageView>(Resource.Id.ImageGroupSetupIntro).Visibility = ViewStateFor(item.Type.Contains("introduction"));
             // Exactly one of the two favourite icons is visible.
-            view.FindViewById<ImageView>(Resource.Id.ImageFavourite).Visibility = SetViewState(item.Liked);
-            view.FindViewById<ImageView>(Resource.Id.ImageNotFavourite).Visibility = SetViewState(!item.Liked);
+            view.FindViewById<ImageView>(Resource.Id.ImageFavourite).Visibility = ViewStateFor(item.Liked);
+            view.FindViewById<ImageView>(Resource.Id.ImageNotFavourite).Visibility = ViewStateFor(!item.Liked);
             return view;
 		}
 
         /// <summary>
-        /// Sets the view state.
+        /// The view state that shows a view when <paramref name="visibility"/> is true and hides it
+        /// otherwise.
         /// </summary>
-        /// <returns>The view state.</returns>
-        /// <param name="visibility">If set to <c>true</c> visibility.</param>
-        private ViewStates SetViewState(bool visibility)
+        private ViewStates ViewStateFor(bool visibility)
         {
             // Gone, rather than Invisible, frees the space of a hidden icon so the visible icons
             // close up.

@@ -47,7 +47,8 @@ namespace Spelfiches.Android.Services
 				// Resource ids are positive, so 0 marks a null or unknown file name.
 				int resId = 0;
 
-				if (filename != null && FileToIDMap.TryGetValue(filename, out resId)) {}
+				if (filename != null)
+					FileToIDMap.TryGetValue(filename, out resId);
 
 				if (resId > 0)
 				{
